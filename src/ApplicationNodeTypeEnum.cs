@@ -1,0 +1,13 @@
+namespace LaunchPortal
+{
+    public enum ApplicationNodeTypeEnum
+    {
+        None,
+        DoubleSize,
+        WideButton,
+        RecentDocLauncher,
+
+        Editor,
+        Updates,
+    }
+}

@@ -1,0 +1,16 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace IWshRuntimeLibrary
+{
+    [ComImport]
+    [Guid("F935DC21-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [TypeIdentifier]
+    public interface IWshShell
+    {
+        [DispId(1002)]
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object CreateShortcut([In][MarshalAs(UnmanagedType.BStr)] string PathLink);
+    }
+}

@@ -1,0 +1,8 @@
+namespace LaunchPortal.News
+{
+    public enum NewsSeverity
+    {
+        Default,
+        Warning,
+    }
+}

@@ -1,0 +1,9 @@
+namespace LaunchPortal.Nodes
+{
+    public enum DisabledByEnum
+    {
+        None,
+        ByAdmin,
+        ByLackOfRights
+    }
+}

@@ -1,0 +1,43 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using ZalrevelUserControlsPublic.Base.UserControls;
+using LaunchPortal.ViewModels;
+
+namespace LaunchPortal.Views.MDTInstallation
+{
+    /// <summary>
+    /// Interaction logic for MDTWebDownloadAvailable_View.xaml
+    /// </summary>
+    public partial class MDTWebDownloadAvailable_View : LleapBaseSpecialIotUserControl
+    {
+        public MDTWebDownloadAvailable_View()
+        {
+            InitializeComponent();
+        }
+
+        private void _clickGridTop_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            LocalClickEventHandler(sender, e);
+
+            var mdtInstallationData = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
+            if (mdtInstallationData != null)
+            {
+                mdtInstallationData.ProductsInstallationData.MDTInstallLocalVersion = true;
+            }
+        }
+
+        private void _clickGridBottom_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            LocalClickEventHandler(sender, e);
+
+            var mdtInstallationData = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
+            if (mdtInstallationData != null)
+            {
+                mdtInstallationData.ProductsInstallationData.MDTDownloadWebVersion = true;
+            }
+        }
+
+
+    }
+}
