@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using LaunchPortal.Helpers;
+using Lleap.Ui.Base.Helpers;
 using UnifiedTools;
 
 namespace LaunchPortal

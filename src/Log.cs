@@ -105,13 +105,13 @@ namespace LaunchPortal
             }
         }
 
-        private static Configuration GetLoggerConfiguration()
+        private static Lleap.Common.Logger.Models.Configuration GetLoggerConfiguration()
         {
             NameValueCollection settings = ConfigurationManager.AppSettings;
             // The log location must be set before the Configuration is built, so all writers of
             // the shared log use the same folder.
-            settings["Logger:LogLocation"] = new ConfigStore().Build<SharedConfigurations.IBaseFolders>().LogFolder;
-            return new Configuration(settings);
+            settings["Logger:LogLocation"] = new ConfigStore().Build<Lleap.Common.Configs.SharedConfigurations.IBaseFolders>().LogFolder;
+            return new Lleap.Common.Logger.Models.Configuration(settings);
         }
     }
 }

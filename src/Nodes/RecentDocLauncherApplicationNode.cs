@@ -10,7 +10,7 @@ namespace LaunchPortal.Nodes
     using IWshRuntimeLibrary;
     using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
     using LaunchPortal.Helpers;
-    using LaunchPortal.ViewModels.FolderPathEditor_ViewModel;
+    using static LaunchPortal.ViewModels.FolderPathEditor_ViewModel;
 
     /// <summary>
     /// Tile that lists up to five recently opened documents whose extension appears in

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using UnifiedTools;
-using UnifiedTools.InstallationManager;
+using static UnifiedTools.InstallationManager;
 
 namespace LaunchPortal.ViewModels
 {

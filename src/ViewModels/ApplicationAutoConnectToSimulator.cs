@@ -1,4 +1,5 @@
-using UnifiedTools.InstallationManager;
+using UnifiedTools;
+using static UnifiedTools.InstallationManager;
 
 namespace LaunchPortal.ViewModels
 {

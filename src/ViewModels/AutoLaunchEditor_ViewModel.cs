@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 using System.Windows.Forms;
 
 using UnifiedTools;
-using UnifiedTools.InstallationManager;
+using static UnifiedTools.InstallationManager;
 
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

@@ -3,7 +3,8 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 using LaunchPortal.Nodes;
-using UnifiedTools.InstallationManager;
+using UnifiedTools;
+using static UnifiedTools.InstallationManager;
 
 namespace LaunchPortal.ViewModels
 {

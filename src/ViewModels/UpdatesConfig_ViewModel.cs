@@ -38,12 +38,12 @@ namespace LaunchPortal.ViewModels
 		{
 			// Daily covers ages from 1 to 24 hours. An age of 0 matches no option, because Never
 			// needs a negative age.
-			get { return storage.UpdateSettings.LocalCacheMaxAgeHours <= 24 && storage.UpdateSettings.LocalCacheMaxAgeHours > 0 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
+			get { return storage.UpdateSettings.LocalCacheMaxAgeHours <= 24 && storage.UpdateSettings.LocalCacheMaxAgeHours > 0 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
 			set {
 				// When updates are disabled and the channel is Never, the age is left unchanged,
 				// but the change notices below still fire so the radio buttons go back to the
 				// stored state.
-				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
+				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
 				{
 					storage.UpdateSettings.LocalCacheMaxAgeHours = 24;
 				}
@@ -55,9 +55,9 @@ namespace LaunchPortal.ViewModels
 		}
 		public bool IsWeeklySelected
 		{
-			get { return storage.UpdateSettings.LocalCacheMaxAgeHours > 24 && storage.UpdateSettings.LocalCacheMaxAgeHours <= 24*7 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
+			get { return storage.UpdateSettings.LocalCacheMaxAgeHours > 24 && storage.UpdateSettings.LocalCacheMaxAgeHours <= 24*7 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
 			set {
-				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
+				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
 				{
 					storage.UpdateSettings.LocalCacheMaxAgeHours = 24 * 7;
 				}
@@ -71,9 +71,9 @@ namespace LaunchPortal.ViewModels
 		{
 			// Monthly has no upper bound, so any age above 168 hours, for example 744, shows as
 			// Monthly.
-			get { return storage.UpdateSettings.LocalCacheMaxAgeHours > 24*7 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
+			get { return storage.UpdateSettings.LocalCacheMaxAgeHours > 24*7 && (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never); }
 			set {
-				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
+				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
 				{
 					storage.UpdateSettings.LocalCacheMaxAgeHours = 24 * 31;
 				}
@@ -88,9 +88,9 @@ namespace LaunchPortal.ViewModels
 			// Never is shown when the age is negative, or when updates are disabled and the
 			// channel is Never; the Daily, Weekly and Monthly getters rule out that second case,
 			// so only one option reads true.
-			get { return storage.UpdateSettings.LocalCacheMaxAgeHours < 0 || (storage.UpdateSettings.DisabledBy != DisabledByEnum.NotDisabled && storage.UpdateSettings.BetaBehaviour == UpdaterManager.BetaBehaviourEnum.Never); }
+			get { return storage.UpdateSettings.LocalCacheMaxAgeHours < 0 || (storage.UpdateSettings.DisabledBy != DisabledByEnum.None && storage.UpdateSettings.BetaBehaviour == UpdaterManager.BetaBehaviourEnum.Never); }
 			set {
-				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.NotDisabled || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
+				if (storage.UpdateSettings.DisabledBy == DisabledByEnum.None || storage.UpdateSettings.BetaBehaviour != UpdaterManager.BetaBehaviourEnum.Never)
 				{
 					// A negative age is what marks Never; the getter tests for less than zero, not
 					// for this exact value.

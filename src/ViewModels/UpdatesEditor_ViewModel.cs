@@ -237,7 +237,7 @@ namespace LaunchPortal.ViewModels
 
             // Re-checking is allowed when nobody has disabled updates, and also under the Ignore
             // behaviour even though that sets DisabledBy to ByAdmin.
-            CanCheckAgain = Handler.GetSettings().UpdateSettings.DisabledBy == DisabledByEnum.Nobody || Handler.GetSettings().UpdateSettings.BetaBehaviour == UpdaterHelper.UpdaterManager.BetaBehaviourEnum.Ignore;
+            CanCheckAgain = Handler.GetSettings().UpdateSettings.DisabledBy == DisabledByEnum.None || Handler.GetSettings().UpdateSettings.BetaBehaviour == UpdaterHelper.UpdaterManager.BetaBehaviourEnum.Ignore;
 
             UpdateAvailableUpdates();
         }

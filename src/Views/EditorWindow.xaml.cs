@@ -10,7 +10,7 @@ namespace LaunchPortal.Views
 {
     public partial class EditorWindow : Lleap.Ui.Base.Bases.Windows.LleapBaseWindow
     {
-        public EditorWindow(LleapEventHubHandler.LleapEventHubHandlerService lleapEventHubHandlerService) : base(lleapEventHubHandlerService)
+        public EditorWindow(Lleap.EventHub.Handler.Services.LleapEventHubHandler.LleapEventHubHandlerService lleapEventHubHandlerService) : base(lleapEventHubHandlerService)
         {
             InitializeComponent();
         }

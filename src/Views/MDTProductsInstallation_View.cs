@@ -1,4 +1,4 @@
-using ZalrevelUserControlsPublic.Base.UserControls;
+using Lleap.Ui.Base.Bases.UserControls;
 using System.Windows;
 using System.Windows.Controls;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;

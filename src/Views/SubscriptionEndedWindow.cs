@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
-using ZalrevelUserControlsPublic.Base.Windows;
+using Lleap.Ui.Base.Bases.Windows;
 using System.Web;
 using ZalrevelUserControlsPublic.PopUps;
 using Zalrevel.Events;

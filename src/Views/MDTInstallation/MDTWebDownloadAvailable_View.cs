@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ZalrevelUserControlsPublic.Base.UserControls;
+using Lleap.Ui.Base.Bases.UserControls;
 using LaunchPortal.ViewModels;
 
 namespace LaunchPortal.Views.MDTInstallation
