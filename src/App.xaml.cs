@@ -153,14 +153,15 @@ namespace LaunchPortal
                     }
                 }
                 Application.Current.MainWindow = new MainWindow(LleapEventHubHandlerService.Instance());
+                Application.Current.MainWindow.Show();
             }
             catch (Exception ex)
             {
+                // Without a main window the program cannot go on, so it ends.
                 Log.Error(ex, "Startup Exception");
                 await LleapEventHubHandlerService.Instance().SendGenericLogEventAsync(LogLevel.Error, ex.Message, ex);
+                Current.Shutdown();
             }
-
-            Application.Current.MainWindow.Show();
         }
 
         /// <summary>

@@ -75,8 +75,8 @@ namespace LaunchPortal
         public virtual string DisplayName => Localize(NodeData.DisplayName);
         public string Information => Localize(NodeData.Information);
         public string Version => _version;
-        public virtual ImageSource Image => BitmapConversion.GetImage(NodeData.Image);
-        public virtual ImageSource ImageHovered => BitmapConversion.GetImage(NodeData.Image);
+        public virtual ImageSource Image => GetImage();
+        public virtual ImageSource ImageHovered => GetImage();
         public virtual string LinkHeader => "";
         public Visibility LinkVisibility => Links.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         public Visibility Visibility => GetIsVisible() ? Visibility.Visible : Visibility.Collapsed;
@@ -174,7 +174,7 @@ namespace LaunchPortal
                     if (value && _addNode == null && ApplicationHandler != null && NodeData.ID != AddNodeID)
                     {
                         var addData = new NodeData { ID = AddNodeID, ParentID = NodeData.ID, DisplayName = "+", Columns = 1, Rows = 1, SortOrder = int.MaxValue };
-                        _addNode = new EditorNode(addData, ApplicationHandler, _lleapEventHubHandlerService, new NodeEditor_ViewModel(ApplicationHandler, Parent == null, null)) { Parent = this };
+                        _addNode = new EditorNode(addData, ApplicationHandler, _lleapEventHubHandlerService, new NodeEditor_ViewModel(ApplicationHandler, Parent == null, null) { Category = DisplayName }) { Parent = this };
                         ChildNodes.Add(_addNode);
                     }
                     else if (!value && _addNode != null)
@@ -392,6 +392,15 @@ namespace LaunchPortal
             {
                 ApplicationHandler.RemoveNode(this);
             }
+        }
+
+        /// <summary>
+        /// The tile's image; an icon chosen in the node editor is kept in the source folder.
+        /// </summary>
+        private ImageSource GetImage()
+        {
+            return BitmapConversion.GetImage(NodeData.Image)
+                ?? (string.IsNullOrEmpty(NodeData.Image) ? null : BitmapConversion.GetImage(Path.Combine(FolderPathEditor_ViewModel.FileLocationManager.GetPath(FileLocationEnum.Source), NodeData.Image)));
         }
 
         private double Span(double cells)

@@ -107,7 +107,7 @@ namespace LaunchPortal
 
         private static Lleap.Common.Logger.Models.Configuration GetLoggerConfiguration()
         {
-            NameValueCollection settings = ConfigurationManager.AppSettings;
+            NameValueCollection settings = new NameValueCollection(ConfigurationManager.AppSettings);
             // The log location must be set before the Configuration is built, so all writers of
             // the shared log use the same folder.
             settings["Logger:LogLocation"] = new ConfigStore().Build<Lleap.Common.Configs.SharedConfigurations.IBaseFolders>().LogFolder;

@@ -8,6 +8,7 @@ using UnifiedTools;
 using UpdaterHelper;
 
 namespace LaunchPortal.AutoUpdate {
+    using Updater = UpdaterHelper.Updater;
     public class AutoUpdateManager {
 
         protected static AutoUpdateManager instance = null;

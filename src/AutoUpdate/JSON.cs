@@ -128,7 +128,6 @@ namespace LaunchPortal.AutoUpdate
         //Matching end 
         private string ParseValueContent(string s, bool insideString = false)
         {
-            char lastChar = ' ';
             string temp = "";
 
             bool quote = insideString;
@@ -137,7 +136,7 @@ namespace LaunchPortal.AutoUpdate
 
             foreach (var c in s)
             {
-                if (insideString && c == '"' && lastChar != '\\')
+                if (insideString && c == '"' && !escape)
                 {
                     insideString = false;
                 }
@@ -147,8 +146,22 @@ namespace LaunchPortal.AutoUpdate
                 }
                 else if (insideString)
                 {
-                    if (c == '"')
+                    if (escape)
                     {
+                        // \n and \r are decoded; any other escaped character (\" \\ \/) stands for itself
+                        switch (c)
+                        {
+                            case 'n':
+                                temp += "\n";
+                                break;
+                            case 'r':
+                                temp += "\r";
+                                break;
+                            default:
+                                temp += c;
+                                break;
+                        }
+                        escape = false;
                     }
                     else if (c == '\\')
                     {
@@ -156,25 +169,7 @@ namespace LaunchPortal.AutoUpdate
                     }
                     else
                     {
-                        if (escape)
-                        {
-                            switch (c)
-                            {
-                                case 'n':
-                                    temp += "\n";
-                                    break;
-                                case 'r':
-                                    temp += "\r";
-                                    break;
-                                default:
-                                    break;
-                            }
-                        }
-                        else
-                        {
-                            temp += c;
-                        }
-                        escape = false;
+                        temp += c;
                     }
                 }
                 else
@@ -184,8 +179,6 @@ namespace LaunchPortal.AutoUpdate
                         temp += c;
                     }
                 }
-                lastChar = c;
-
                 kount++;
             }
 

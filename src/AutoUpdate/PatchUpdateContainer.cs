@@ -12,6 +12,7 @@ using UpdaterHelper;
 
 namespace LaunchPortal.AutoUpdate
 {
+    using Updater = UpdaterHelper.Updater;
     [Serializable()]
     public class PatchUpdateContainer
     {
@@ -76,7 +77,7 @@ namespace LaunchPortal.AutoUpdate
             }
 
 
-            this.LastUpdateCheck = DateTime.Now;
+            this.LastUpdateCheck = data != "" ? DateTime.Now : DateTime.MinValue; // a failed fetch leaves the cache due for the next check
         }
 
         public Dictionary<String, Updater> CreateUpdaters()

@@ -160,7 +160,7 @@ namespace LaunchPortal.AutoUpdate
                 }        
                 
                 String url1 = Properties.Resources.URL_MCBAPP_UPDATE_JSON;
-                String url2 = "";
+                String url2 = url1; // the release feed unless the behaviour below picks another
 
                 switch (updateSettings.BetaBehaviour)
                 {                    
@@ -322,9 +322,9 @@ namespace LaunchPortal.AutoUpdate
                 {
                     String versionString = File.ReadAllText(scriptPath);
 
-                    if (versionString.Contains("-"))//check if the file contains dashboard etc at the end of the version
+                    if (versionString.Contains("-") || versionString.Contains("="))//the version follows the last '-' or '=' (see below)
                     {
-                        versionString = versionString.Substring(0, versionString.LastIndexOf("-"));
+                        versionString = versionString.Substring(versionString.LastIndexOfAny(new[] { '-', '=' }) + 1);
                     }
                     Version outVersion = new Version();
 

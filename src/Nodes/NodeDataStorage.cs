@@ -207,8 +207,8 @@ namespace LaunchPortal.Nodes
 
         /// <summary>
         /// Merges one external layout into this one. Translations merge by language and key with
-        /// external values winning; codewords are appended and override map entries of the same
-        /// key; tiles replace same-ID tiles.
+        /// external values winning; codewords replace those of the same key (list and map); tiles
+        /// replace same-ID tiles.
         /// </summary>
         public void MergeSpecificLayout(NodeDataStorage externalStorage)
         {
@@ -263,6 +263,7 @@ namespace LaunchPortal.Nodes
                     {
                         Codewords = new List<Codeword>();
                     }
+                    Codewords.RemoveAll(c => c.Key == newC.Key);
                     Codewords.Add(newC);
 
                     if (CodewordsMap == null)

@@ -3,6 +3,7 @@ using LaunchPortal.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows.Forms;
 
 using UnifiedTools;
@@ -73,8 +74,8 @@ namespace LaunchPortal.ViewModels
             AutoLaunchAppsAvailable = false;
             if (_handler != null)
             {
-                // A node is counted at most once per source, but a node matching both an enabled
-                // product version and an installer is added to Nodes twice when addNodes is true.
+                // A node matching more than one source is added to Nodes once (AddToNodes skips it
+                // the second time).
                 foreach (var node in _handler.GetSettings().Nodes)
                 {
                     if (node.EnabledProductVersion != null)
@@ -126,9 +127,6 @@ namespace LaunchPortal.ViewModels
                             AddToNodes(node);
                         }
                         AutoLaunchAppsAvailable = true;
-                        // This break leaves the node loop, so nodes after the first eligible
-                        // external application are never examined or added.
-                        break;
                     }
                 }
             }
@@ -141,6 +139,11 @@ namespace LaunchPortal.ViewModels
 
         private void AddToNodes(NodeData data)
         {
+            if (Nodes.Any(n => n.NodeData == data))
+            {
+                return;
+            }
+
             // Each added node saves the settings on any property change; ClearNodes removes the
             // handler, so the two must stay paired.
             data.PropertyChanged += SaveModifications;

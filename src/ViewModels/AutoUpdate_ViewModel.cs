@@ -16,6 +16,7 @@ using UpdaterHelper;
 
 namespace LaunchPortal.ViewModels
 {
+    using Updater = UpdaterHelper.Updater;
     /// <summary>
     /// Class used to expose AutoUpdate commands and website to a GUI
     /// Updater object is needed to be set(updater.CurrentVersion, updater.customType ...) if not coming from website
@@ -860,7 +861,7 @@ namespace LaunchPortal.ViewModels
                 TriggerPreInstallEvent();
 
                 // catch null issue
-                if (targetFile == null && downloadURL != null && downloadURL.ToLower().StartsWith(CMD_PREFIX))
+                if ((targetFile == null || !File.Exists(targetFile)) && downloadURL != null && downloadURL.ToLower().StartsWith(CMD_PREFIX))
                 {
                     targetFile = downloadURL.Substring(CMD_PREFIX.Length);
                 }
@@ -889,7 +890,7 @@ namespace LaunchPortal.ViewModels
                 }
 
                 System.Windows.Forms.MessageBox.Show(
-                    Resources.Text_InstallationFailed + ((error != null && error != "") ? " : " + error : ""),
+                    string.Format(Resources.Text_InstallationFailed, Path.GetDirectoryName(Log.FilePath)) + ((error != null && error != "") ? " : " + error : ""),
                     Resources.Title_InstallationFailed,
                     System.Windows.Forms.MessageBoxButtons.OK,
                     System.Windows.Forms.MessageBoxIcon.Hand);

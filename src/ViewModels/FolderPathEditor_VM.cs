@@ -89,9 +89,12 @@ namespace LaunchPortal.ViewModels
                             + @"\Laerdal Medical\SimDesigner\sys", System.Threading.Thread.CurrentThread.CurrentUICulture.Name);
                         BuildLocations();
                     }
-                    // This runs whether or not the user confirmed, so the chosen file becomes the
-                    // settings location even on Cancel, without reloading the folder paths.
-                    FileLocationManager.SettingsLocation = value;
+                    else
+                    {
+                        // On Cancel the settings location and the shown path stay as they were.
+                        OnPropertyChanged("SettingsPath");
+                        return;
+                    }
                 }
                 else
                 {

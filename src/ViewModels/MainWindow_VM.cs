@@ -829,12 +829,12 @@ namespace LaunchPortal.ViewModels
 
         /// <summary>
         /// Starts a background cloud sync only when no sync is reporting progress (SyncPercent ==
-        /// 0), a user is logged in or being switched, and no sign-in sync is running. When
-        /// SyncPercent &gt; 0 this call starts nothing, and its progress and done callbacks are not
-        /// called.
+        /// 0), a user is logged in or being switched, and no sign-in sync is running. When this
+        /// call starts nothing, only its done callback is called.
         /// </summary>
         public void SyncSimStore2020(Action<int> progress = null, Action doneCallback = null)
         {
+            bool started = false;
             try
             {
                 if (SimStore2020SyncPercent == 0)
@@ -935,12 +935,17 @@ namespace LaunchPortal.ViewModels
                                     }
                                     else
                                     {
+                                        _SyncProcessing = false;
+                                        ResetSigningProgress();
                                         this.UpdateSimStore2020GUI();
                                     }
                                 }
                                 catch (Exception ex)
                                 {
                                     LSH.Common.Logger.Log.Error(ex, "Error when synchronizing SimStore2020 from LSH");
+                                    _SyncProcessing = false;
+                                    ResetSigningProgress();
+                                    this.UpdateSimStore2020GUI();
                                 }
                                 // This runs on the task thread, also after an exception, and only
                                 // after the completion update has been posted, not necessarily
@@ -957,6 +962,7 @@ namespace LaunchPortal.ViewModels
                             if (isSigningInProgress)
                                 _SyncProcessing = true;
                             T.Start();
+                            started = true;
                         }
                     }
                 }
@@ -969,6 +975,10 @@ namespace LaunchPortal.ViewModels
             catch (Exception ex)
             {
                 LSH.Common.Logger.Log.Error(ex, "Exception while syncing");
+            }
+            if (!started && doneCallback != null)
+            {
+                doneCallback();
             }
         }
 
@@ -1076,7 +1086,7 @@ namespace LaunchPortal.ViewModels
             {
                 if (File.Exists(specificFile))
                 {
-                    FileStream reader = File.OpenRead(specificFile);
+                    using FileStream reader = File.OpenRead(specificFile);
                     XmlSerializer fileSerializer = new XmlSerializer(typeof(NodeDataStorage));
                     storage = (NodeDataStorage)fileSerializer.Deserialize(reader);
                     // Only the first SimManagerDotCom node is removed. The break is required
@@ -1108,7 +1118,7 @@ namespace LaunchPortal.ViewModels
 
                 if (File.Exists(this.GetCustomFilename()))
                 {
-                    FileStream readerCustom = File.OpenRead(this.GetCustomFilename());
+                    using FileStream readerCustom = File.OpenRead(this.GetCustomFilename());
                     XmlSerializer fileSerializer = new XmlSerializer(typeof(NodeDataStorage));
                     customStorage = (NodeDataStorage)fileSerializer.Deserialize(readerCustom);
                     readerCustom.Close();
@@ -1460,7 +1470,7 @@ namespace LaunchPortal.ViewModels
             {
                 if (File.Exists(GetFilename()))
                 {
-                    FileStream reader = File.OpenRead(GetFilename());
+                    using FileStream reader = File.OpenRead(GetFilename());
                     XmlSerializer fileSerializer = new XmlSerializer(typeof(NodeDataStorage));
                     NodeDataStorage existingstorage = (NodeDataStorage)fileSerializer.Deserialize(reader);
                     // A null or unparsable version throws here, before UpgradeFromPreviousFile, so
@@ -1896,7 +1906,7 @@ namespace LaunchPortal.ViewModels
 
         /// <summary>
         /// Runs on its own thread at startup and on the caller's thread from RebuildTiles. Each
-        /// call appends a version suffix to the current TitleText.
+        /// call sets TitleText to the resource title with a version suffix.
         /// </summary>
         private void BuildRootNodeWorker(object o)
         {
@@ -1908,9 +1918,9 @@ namespace LaunchPortal.ViewModels
                 Application.Current.Dispatcher.Invoke(new System.Action(() =>
                 {
                     if (InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome).Installed)
-                        TitleText = TitleText + " - v " + InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome).Version;
+                        TitleText = Properties.Resources.TitleText + " - v " + InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome).Version;
                     else
-                        TitleText = TitleText + " - v " + fvi.FileVersion;
+                        TitleText = Properties.Resources.TitleText + " - v " + fvi.FileVersion;
 
                 }));
             }

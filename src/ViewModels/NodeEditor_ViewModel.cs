@@ -199,7 +199,7 @@ namespace LaunchPortal.ViewModels
             ImageSourceData = targetNode != null ? targetNode.NodeData.Image : "";
 
 
-            this.Name = this.IsCategory ? Properties.Resources.NodeEditor_EditCategory : Properties.Resources.NodeEditor_EditTile;
+            this.Name = string.Format(this.IsCategory ? Properties.Resources.NodeEditor_EditCategory : Properties.Resources.NodeEditor_EditTile, DisplayName);
             this.IsAvailableInLLEAPMenu = false;
             if (targetNode != null)
             {
@@ -371,7 +371,11 @@ namespace LaunchPortal.ViewModels
                     return (null);
                 }
 
-                return (Helpers.BitmapConversion.ToWpfBitmap((System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream)));
+                using (stream)
+                using (var bitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream))
+                {
+                    return (Helpers.BitmapConversion.ToWpfBitmap(bitmap));
+                }
             }
         }
 
@@ -395,7 +399,11 @@ namespace LaunchPortal.ViewModels
                     return (null);
                 }
 
-                return (new System.Windows.Media.ImageBrush(Helpers.BitmapConversion.ToWpfBitmap((System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream))));
+                using (stream)
+                using (var bitmap = (System.Drawing.Bitmap)System.Drawing.Image.FromStream(stream))
+                {
+                    return (new System.Windows.Media.ImageBrush(Helpers.BitmapConversion.ToWpfBitmap(bitmap)));
+                }
             }
         }
 
@@ -421,11 +429,11 @@ namespace LaunchPortal.ViewModels
                 return false;
             }
 
-            // Only custom edits may create a new node, and it is added under the selected category
-            // by name.
+            // Only custom edits may create a new node: a tile is added under the selected category
+            // by name, a category under the root.
             if (this.IsCustom && this.TargetNode == null && this.DisplayName != "")
             {
-                TargetNode = Handler.AddNode(Category);
+                TargetNode = Handler.AddNode(this.IsCategory ? Handler.GetRootNode().DisplayName : Category);
             }
             if (this.TargetNode == null)
             {

@@ -3,7 +3,6 @@ namespace LaunchPortal.ViewModels
     using System;
     using System.Linq.Expressions;
     using System.Windows;
-    using LaunchPortal.Extensions;
     using UnifiedTools;
 
     /// <summary>

@@ -273,7 +273,7 @@ namespace LaunchPortal.ViewModels
                                             // resume an interrupted install. It is deleted only
                                             // after success, so a failed or partial run can still
                                             // be resumed on the next start.
-                                            string storedLastInstalledProduct = Updater.InstallationProcedureRunner.GetStoredProcedureProduct();
+                                            string storedLastInstalledProduct = Updater.InstallationProcedureRunner.GetStoredProcedureFile();
                                             if (File.Exists(storedLastInstalledProduct))
                                             {
                                                 File.Delete(storedLastInstalledProduct);
@@ -483,7 +483,7 @@ namespace LaunchPortal.ViewModels
             }));
         }
 
-        public override void Init(ZalrevelApplication.Shared.IApplicationHandler aHandler, string iconName)
+        public override void Init(IApplicationHandler aHandler, string iconName)
         {
             base.Init(aHandler, iconName);
         }
@@ -498,7 +498,7 @@ namespace LaunchPortal.ViewModels
                 string productName = Updater.InstallationProcedureRunner.GetStoredProcedureProduct();
                 if (productName != null)
                 {
-                    ZalrevelUserControlsPublic.Log.Info("Found stored procedure for " + productName);
+                    Log.Info("Found stored procedure for " + productName);
                     int count = 0;
                     // Polls for AvailableProducts, which the constructor fills on a thread-pool
                     // thread. It waits at most about 101 × 100 ms, roughly 10 s, then gives up. If
@@ -507,14 +507,14 @@ namespace LaunchPortal.ViewModels
                     while (AvailableProducts == null)
                     {
                         Thread.Sleep(100);
-                        ZalrevelUserControlsPublic.Log.Info("Waiting for available products");
+                        Log.Info("Waiting for available products");
                         count++;
                         if (count > 100)
                         {
                             break;
                         }
                     }
-                    ZalrevelUserControlsPublic.Log.Info("Check available products");
+                    Log.Info("Check available products");
                     lock(AvailableProducts)
                     {
                         foreach (ProductInstaller_ViewModel product in AvailableProducts.Products)
@@ -523,14 +523,14 @@ namespace LaunchPortal.ViewModels
                             {
                                 if (product.Definition != null)
                                 {
-                                    ZalrevelUserControlsPublic.Log.Info("Is this " + product.Definition.PatchName + " ?");
+                                    Log.Info("Is this " + product.Definition.PatchName + " ?");
                                 }
                                 // Products are matched by PatchName against the stored product
                                 // name. Only products that already have an InstallationProcedure
                                 // are resumed, and that procedure is replaced with the stored one.
                                 if (product.Definition != null && product.Definition.InstallationProcedure != null && product.Definition.PatchName.Equals(productName))
                                 {
-                                    ZalrevelUserControlsPublic.Log.Info("Continuing installation of " + productName);
+                                    Log.Info("Continuing installation of " + productName);
                                     product.Definition.InstallationProcedure = Updater.InstallationProcedureRunner.GetStoredProcedure();
                                     SelectedProduct = product;
                                     // Jumps straight to PrepareToInstall and triggers Next, so the
@@ -546,7 +546,7 @@ namespace LaunchPortal.ViewModels
             }
             catch (Exception ex)
             {
-                ZalrevelUserControlsPublic.Log.Error(ex.ToString());
+                Log.Error(ex.ToString());
             }
         }
 

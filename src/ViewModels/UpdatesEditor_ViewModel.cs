@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
@@ -53,6 +54,12 @@ namespace LaunchPortal.ViewModels
         public ObservableCollection<AutoUpdate_ViewModel> DownloadedUpdates { get; set; }
 
         public int TabIndex { get; set; }
+
+        /// <summary>
+        /// The products installation wizard of the second tab; it downloads and installs through
+        /// this editor's rows.
+        /// </summary>
+        public ProductsInstallation_ViewModel ProductsInstallationData { get; }
         
         public bool ShowFirstBootMessage { get; set; }
         public string FirstBootMessage { get; set; }
@@ -187,6 +194,15 @@ namespace LaunchPortal.ViewModels
                 // Commands
                 ConfigCommand = new Command(CanConfigClick, OnConfigClick);
                 ForceCheckCommand = new Command(CanForceCheckClick, OnForceCheckClick);
+
+                ProductsInstallationData = new ProductsInstallation_ViewModel
+                {
+                    AddDownloadAction = AddProductDownload,
+                    InstallAction = InstallProduct,
+                    AbortDownloadAction = RemoveProductDownload,
+                    ClearDownloadAction = RemoveProductDownload,
+                    CloseWindowAction = Close
+                };
             }
             catch (Exception e)
             {
@@ -240,6 +256,12 @@ namespace LaunchPortal.ViewModels
             CanCheckAgain = Handler.GetSettings().UpdateSettings.DisabledBy == DisabledByEnum.None || Handler.GetSettings().UpdateSettings.BetaBehaviour == UpdaterHelper.UpdaterManager.BetaBehaviourEnum.Ignore;
 
             UpdateAvailableUpdates();
+        }
+
+        public override void OnShow()
+        {
+            // The wizard starts at its first page, or resumes an interrupted install.
+            ProductsInstallationData?.AutoShown();
         }
 
         #endregion
@@ -654,6 +676,12 @@ namespace LaunchPortal.ViewModels
             {
                 DownloadStopped();
             }
+
+            var product = ProductsInstallationData?.DownloadingProducts.FirstOrDefault(p => p.Name == obj.Title);
+            if (product != null)
+            {
+                ProductsInstallationData.ProductDownloadFinished(product, obj);
+            }
         }
 
         void model_RemovedEvent(AutoUpdate_ViewModel obj)
@@ -1002,6 +1030,84 @@ namespace LaunchPortal.ViewModels
             }
         }
 
+        /// <summary>
+        /// The wizard's download of a product: a row made from the product's definition (as for a
+        /// patch) that downloads like the other rows. A row already downloaded lets the wizard go on.
+        /// </summary>
+        private AutoUpdate_ViewModel AddProductDownload(ProductInstaller_ViewModel product)
+        {
+            var model = DownloadingUpdates.Concat(DownloadedUpdates).FirstOrDefault(m => m.Title == product.Name);
+            if (model == null)
+            {
+                model = CreateUpdateModel(product.Definition, product.Name, null, null, null, null, product.IconName);
+                model.DownloadCommand(null);
+            }
+            else if (DownloadedUpdates.Contains(model))
+            {
+                ProductsInstallationData.ProductDownloadFinished(product, model);
+            }
+            return model;
+        }
+
+        /// <summary>
+        /// The wizard's abort of a download, and its clearing of a download when the local version
+        /// is chosen: the download stops and its row and files are removed.
+        /// </summary>
+        private void RemoveProductDownload(ProductInstaller_ViewModel product)
+        {
+            if (AutoUpdateManager.Get().Downloaders.TryGetValue(product.Name, out var downloader))
+            {
+                downloader.Close();
+            }
+            foreach (var model in DownloadingUpdates.Concat(DownloadedUpdates).Where(m => m.Title == product.Name).ToList())
+            {
+                model.ClickRemoveCommand.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// The wizard's install of a product: the downloaded file, or else the local installer in the
+        /// product's folder (the file named in the download address, otherwise the local version
+        /// file), whose procedure is kept until the install succeeds.
+        /// </summary>
+        private void InstallProduct(ProductInstaller_ViewModel product)
+        {
+            var model = CreateUpdateModel(product.Definition, product.Name, null, null, null, null, product.IconName);
+            var procedure = product.Definition.InstallationProcedure;
+            if (!File.Exists(model.TargetFile ?? "") && procedure?.FolderPath != null)
+            {
+                string local = Path.Combine(procedure.FolderPath, Path.GetFileName(product.Definition.DownloadURL ?? ""));
+                if (!File.Exists(local))
+                {
+                    local = Path.Combine(procedure.FolderPath, product.Definition.LocalVersionFile);
+                }
+                model.SetCustomDownloadAndInstall(product.Name, local, null, null, product.LocalVersion, null, null);
+                Updater.InstallationProcedureRunner.StoreProcedure(product.Name, procedure);
+            }
+            model.InstallCommand(null);
+            product.LastInstallationResult = model.LastInstallationResult;
+        }
+
         #endregion
+
+        private static class ObservableCollectionHelper
+        {
+            /// <summary>
+            /// Sorts the collection in place by moving its items, so the bound lists follow.
+            /// </summary>
+            public static void Sort<T>(ObservableCollection<T> collection, Comparison<T> comparison)
+            {
+                List<T> sorted = collection.ToList();
+                sorted.Sort(comparison);
+                for (int i = 0; i < sorted.Count; i++)
+                {
+                    int oldIndex = collection.IndexOf(sorted[i]);
+                    if (oldIndex != i)
+                    {
+                        collection.Move(oldIndex, i);
+                    }
+                }
+            }
+        }
     }
 }

@@ -1,9 +1,5 @@
 using Lleap.Ui.Base.Bases.UserControls;
 
-using Translation;
-
-using UnifiedTranslation.Models;
-
 namespace LaunchPortal.Views
 {
     /// <summary>

@@ -2,12 +2,7 @@ using Lleap.Ui.Base.Bases.UserControls;
 using System.Windows;
 using System.Windows.Controls;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
-using LaunchPortal.Controls;
-using Box.Logger;
-using ZalrevelUserControlsPublic.ComLib;
 using Zalrevel.Events;
-using LaunchPortal.Models;
-using LaunchPortal.Definitions;
 using UnifiedTools;
 
 namespace LaunchPortal.Views

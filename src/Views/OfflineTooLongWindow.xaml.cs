@@ -4,12 +4,8 @@ using LaunchPortal.ViewModels;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 using Lleap.Ui.Base.Bases.Windows;
 using Lleap.Ui.Base.Helpers;
-using Lleap.Common.SharedInterfaces;
 using LLEAP.ScenarioCloud;
-using Lleap.Common.Services.ServerInterface;
-using LaunchPortal.Managers;
 using System;
-using LaunchPortal.DataContracts;
 
 namespace LaunchPortal.Views
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Lleap.Ui.Base.Bases.Windows;
 using System.Web;
-using ZalrevelUserControlsPublic.PopUps;
 using Zalrevel.Events;
 using Microsoft.Win32;
 using System.IO;
@@ -12,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Navigation;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 using UnifiedTools;
-using LaunchPortal.PopUps;
 using LaunchPortal.ViewModels;
 
 namespace LaunchPortal.Views
@@ -56,7 +54,7 @@ namespace LaunchPortal.Views
 
                 if (uri.ToString().StartsWith("zalrevelscenariocloud://", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    (this.DataContext as MainWindow_VM).ExecuteCustomProtocolURL(uri.ToString());
+                    this._application.ExecuteCustomProtocolURL(uri.ToString());
                     return;
                 }
 

@@ -2,8 +2,6 @@ using System.Windows.Controls;
 using Lleap.Ui.Base.Bases.UserControls;
 using LaunchPortal.ViewModels;
 using LaunchPortal.AutoUpdate;
-using Lleap.Common.AutoUpdateConfigs.AutoUpdateConfigs;
-using Lleap.Common.AutoUpdateConfigs;
 using UnifiedTools;
 using UnifiedTools_CS;
 
