@@ -1773,11 +1773,18 @@ namespace LaunchPortal.ViewModels
         /// <summary>
         /// Only the scenario-cloud scheme is handled, compared case-insensitively, and only while
         /// signed in and no sign-in sync runs. The tile shows 0% at once, before the sync posts
-        /// real progress. Other URLs are ignored.
+        /// real progress. The SonoSim case legend opens the document the SonoSim installation names.
+        /// Other URLs are ignored.
         /// </summary>
         public void ExecuteCustomProtocolURL(string URL)
         {
             var ss2020 = ScenarioCloudManager.Get();
+
+            if (URL.StartsWith("sonosim://case-legend", StringComparison.InvariantCultureIgnoreCase))
+            {
+                LaunchManager.LaunchHttp((InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SonoSim) as SonoSimInstallationProductInfo)?.GetCaseLegendsURL());
+                return;
+            }
 
             if (URL.StartsWith("zalrevelscenariocloud://", StringComparison.InvariantCultureIgnoreCase) && ss2020.IsLoggedIn && !_SyncProcessing)
             {

@@ -132,7 +132,7 @@ namespace LaunchPortal.Tests
             Assert.True(WaitFor(Path.Combine(folder, "second.out")));
 
             string commandFile = Path.Combine(folder, "command.txt");
-            File.WriteAllText(commandFile, "\"" + script + "\" fromtxt");
+            File.WriteAllText(commandFile, script + " fromtxt");
             new ApplicationNode(new NodeData { ExecutablePath = commandFile }, null).Click(null);
             Assert.True(WaitFor(Path.Combine(folder, "fromtxt.out")));
         }

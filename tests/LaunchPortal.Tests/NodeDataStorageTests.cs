@@ -86,14 +86,14 @@ namespace LaunchPortal.Tests
             const string menuKey = @"SOFTWARE\Laerdal Medical\Laerdal Instructor Application\ExtraTools";
             Registry.LocalMachine.CreateSubKey(menuKey).Close();
             var storage = new NodeDataStorage(NodeDataStorage.ExpectedVersion);
-            storage.Nodes.Add(new NodeData { ID = "MyTool", DisplayName = "My\nTool", ExecutablePath = "C:\\tool.exe", IsCustom = true, IsLLEAPMenuItem = true });
+            storage.Nodes.Add(new NodeData { ID = "mytool", DisplayName = "My\nTool", ExecutablePath = "C:\\tool.exe", IsCustom = true, IsLLEAPMenuItem = true });
             storage.Nodes.Add(new NodeData { ID = "Builtin", DisplayName = "Builtin", IsLLEAPMenuItem = true });
 
             storage.StoreLLEAPMenuItems();
 
             Assert.True(storage.Nodes[0].CheckLLEAPMenuItemAvailable());
             Assert.False(storage.Nodes[1].CheckLLEAPMenuItemAvailable());
-            using (var key = Registry.LocalMachine.OpenSubKey(menuKey + "\\MyTool"))
+            using (var key = Registry.LocalMachine.OpenSubKey(menuKey + "\\mytool"))
             {
                 Assert.Equal("My Tool", key.GetValue("DisplayName"));
                 Assert.Equal("C:\\tool.exe", key.GetValue("Command"));
