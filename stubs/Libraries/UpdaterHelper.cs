@@ -449,6 +449,21 @@ namespace UpdaterHelper
 
         private CancellationTokenSource cancel;
 
+        // The caller's context (the UI thread's), so the events reach it after Download has returned.
+        private SynchronizationContext context;
+
+        private void Raise(Action raise)
+        {
+            if (context != null)
+            {
+                context.Post(_ => raise(), null);
+            }
+            else
+            {
+                raise();
+            }
+        }
+
         public string GetPartialInfoStorageLocation(string target)
         {
             return target + ".info";
@@ -509,6 +524,7 @@ namespace UpdaterHelper
             CancellationTokenSource source = new CancellationTokenSource();
             cancel = source;
             string versionText = version == null ? "" : version.ToString();
+            context = SynchronizationContext.Current;
             Task.Run(() => Run(url, target, versionText, source.Token));
         }
 
@@ -551,8 +567,8 @@ namespace UpdaterHelper
                 {
                     return;
                 }
-                ProgressChanged?.Invoke(info.position, info.size);
-                DownloadComplete?.Invoke(info, new AsyncCompletedEventArgs(null, false, info));
+                Raise(() => ProgressChanged?.Invoke(info.position, info.size));
+                Raise(() => DownloadComplete?.Invoke(info, new AsyncCompletedEventArgs(null, false, info)));
             }
             catch (Exception ex)
             {
@@ -561,7 +577,7 @@ namespace UpdaterHelper
                     return;
                 }
                 Serilog.Log.Error(ex, "Download of {Url} failed", url);
-                DownloadError?.Invoke(ex.Message);
+                Raise(() => DownloadError?.Invoke(ex.Message));
             }
         }
 
@@ -624,7 +640,8 @@ namespace UpdaterHelper
                         {
                             target.Flush();
                             SavePartialInfo(info);
-                            ProgressChanged?.Invoke(info.position, info.size);
+                            long position = info.position, size = info.size;
+                            Raise(() => ProgressChanged?.Invoke(position, size));
                             lastReport = DateTime.Now;
                         }
                     }
