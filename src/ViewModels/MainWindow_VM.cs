@@ -880,7 +880,7 @@ namespace LaunchPortal.ViewModels
                                                             node.Links[node.Links.Count - 1] = new KeyValuePair<string, string>(string.Format(Properties.Resources.SimStore2020SynchingFormat, o.TotalProgressPercent), node.Links[node.Links.Count - 1].Value);
                                                             node.OnPropertyChanged("Links");
                                                         }
-                                                    }), System.Windows.Threading.DispatcherPriority.Normal);
+                                                    }), System.Windows.Threading.DispatcherPriority.Send);
                                                 }
                                             }
                                             catch (Exception ex)
