@@ -305,59 +305,13 @@ namespace UnifiedTools
         }
 
         /// <summary>
-        /// Runs a downloaded .msi or .exe installer and waits for it. Returns false for other files
-        /// (the caller then runs them its own way). success is set for exit codes 0 and 3010;
-        /// errorText gets the installer's %TEMP%\install.error.txt, or the exit code, on failure.
+        /// Installs a downloaded file through an install step of the product's own. The products
+        /// here have none, so this returns false and the caller runs the installer itself, reading
+        /// its exit code (0 done, 3010 done with a restart, anything else failed).
         /// </summary>
         public virtual bool InstallDownloadedFile(string file, ref bool success, ref string errorText)
         {
-            if (string.IsNullOrEmpty(file) || !File.Exists(file))
-            {
-                return false;
-            }
-
-            ProcessStartInfo startInfo;
-            string extension = Path.GetExtension(file).ToLowerInvariant();
-            if (extension == ".msi")
-            {
-                startInfo = new ProcessStartInfo("msiexec.exe", "/i \"" + file + "\" /passive /norestart");
-            }
-            else if (extension == ".exe")
-            {
-                startInfo = new ProcessStartInfo(file);
-            }
-            else
-            {
-                return false;
-            }
-            startInfo.UseShellExecute = true;
-
-            Log("Installing " + ProductName + " from " + file);
-            int exitCode;
-            try
-            {
-                using (Process process = Process.Start(startInfo))
-                {
-                    process.WaitForExit();
-                    exitCode = process.ExitCode;
-                }
-            }
-            catch (Exception e)
-            {
-                success = false;
-                errorText = e.Message;
-                Log("Installing " + file + " failed: " + e.Message);
-                return true;
-            }
-
-            Log("Installer exit code: " + exitCode);
-            success = exitCode == 0 || exitCode == 3010;
-            if (!success)
-            {
-                string errorFile = Path.Combine(Path.GetTempPath(), "install.error.txt");
-                errorText = File.Exists(errorFile) ? File.ReadAllText(errorFile) : "Exit code " + exitCode;
-            }
-            return true;
+            return false;
         }
 
         private string KeyPath(string subKey)
