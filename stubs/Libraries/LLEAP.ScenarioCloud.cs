@@ -2,18 +2,14 @@
 // that can't be had). There is no server: signing in signs in the local Windows user, the stored
 // users, the signed-in user and each user's last sync time are kept in a local XML file
 // (%LOCALAPPDATA%\Zalrevel Medical\ScenarioCloud\ScenarioCloud.xml) so a later start sees them, and a
-// sync checks the free disk space and records its time. The subscription answers unpaid; only a
-// test's own call (internal, seen by LaunchPortal.Tests alone) can give it paid days.
+// sync checks the free disk space and records its time. The subscription answers unpaid.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-
-[assembly: InternalsVisibleTo("LaunchPortal.Tests")]
 
 namespace LLEAP.ScenarioCloud
 {
@@ -114,9 +110,6 @@ namespace LLEAP.ScenarioCloud
         /// <summary>The signed-in user's last successful sync; MinValue when never or nobody.</summary>
         public DateTime LastSynched => Find(_currentId)?.LastSynched ?? DateTime.MinValue;
 
-        /// <summary>Paid days of the subscription. Nothing in the program reaches it: only a test sets it.</summary>
-        internal int PaidDaysLeft { get; set; }
-
         /// <summary>Signs in the local Windows user and stores it.</summary>
         public bool Login()
         {
@@ -187,13 +180,13 @@ namespace LLEAP.ScenarioCloud
 
         public string GetPreviousUserDisplayName() => Find(_previousId)?.Name;
 
-        public string GetSubscriptionDisplayText() => IsLoggedIn ? SubscriptionText() : null;
+        public string GetSubscriptionDisplayText() => IsLoggedIn ? NoSubscriptionText : null;
 
-        public string GetPreviousSubscriptionDisplayText() => Find(_previousId) != null ? SubscriptionText() : null;
+        public string GetPreviousSubscriptionDisplayText() => Find(_previousId) != null ? NoSubscriptionText : null;
 
-        public int? GetSubscriptionRemainingDays() => PaidDaysLeft;
+        public int? GetSubscriptionRemainingDays() => 0;
 
-        public bool IsSubscriptionValid() => PaidDaysLeft > 0;
+        public bool IsSubscriptionValid() => false;
 
         /// <summary>Null: there is no limit on the time offline.</summary>
         public int? GetOfflineRemainingDays() => null;
@@ -299,11 +292,6 @@ namespace LLEAP.ScenarioCloud
         /// <summary>Nag windows are not shown by this stand-in: it sets no offline limit of its own.</summary>
         public void CheckNagWindows(Action<Action<int>, Action> sync)
         {
-        }
-
-        private string SubscriptionText()
-        {
-            return PaidDaysLeft > 0 ? "Subscription: " + PaidDaysLeft + " days left" : NoSubscriptionText;
         }
 
         private User Find(string id)

@@ -410,11 +410,14 @@ namespace UnifiedTools
         {
             _sysPath = sysPath;
             _category = category;
-            SetBasePathDefault();
-            SetDependentPathDefaults();
             if (load)
             {
                 Load();
+            }
+            else
+            {
+                SetBasePathDefault();
+                SetDependentPathDefaults();
             }
         }
 
