@@ -243,7 +243,7 @@ namespace LaunchPortal
         /// </summary>
         public bool GetIsVisible()
         {
-            if (Parent == null || NodeData.ID == AddNodeID)
+            if ((Parent == null && NodeData.ID == "RootNode") || NodeData.ID == AddNodeID)
             {
                 return true;
             }

@@ -129,7 +129,7 @@ namespace LaunchPortal
                                 psi.WindowStyle = ProcessWindowStyle.Maximized;
                             }
 
-                            psi.WorkingDirectory = Path.GetDirectoryName(fullAppPath);
+                            psi.WorkingDirectory = Path.GetDirectoryName(fullAppPath.Replace("tryelevate@", ""));
 
                             if (fullAppPath.Contains("SonoSimController"))
                             {

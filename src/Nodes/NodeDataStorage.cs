@@ -694,17 +694,28 @@ namespace LaunchPortal.Nodes
 
         }
 
+        /// <summary>
+        /// A missing ExtraTools key or a registry without write rights is logged, as in
+        /// StoreLLEAPMenuItems.
+        /// </summary>
         public void RemoveLLEAPMenuItem()
         {
-            IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
-            String[] menuItems = key.GetSubKeyNames();
-            foreach (String s in menuItems)
+            try
             {
-                if (s.Equals(ID))
+                IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
+                String[] menuItems = key.GetSubKeyNames();
+                foreach (String s in menuItems)
                 {
-                    key.DeleteSubKey(s, false);
-                    break;
+                    if (s.Equals(ID))
+                    {
+                        key.DeleteSubKey(s, false);
+                        break;
+                    }
                 }
+            }
+            catch (Exception e)
+            {
+                Log.Error(e.ToString());
             }
         }
 

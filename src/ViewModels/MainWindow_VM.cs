@@ -547,7 +547,7 @@ namespace LaunchPortal.ViewModels
                     isSigningInProgress = true;
                     if (selectedUser.UserName != Properties.Resources.SwitchUser_NewUser_SC)
                     {
-                        PreLoginName = string.Format(Properties.Resources.SwitchUser_Logged_In_SC, selectedUser.UserName);
+                        PreLoginName = string.Format(Properties.Resources.SwitchUser_Logged_In_SC, SimStore2020Username, selectedUser.UserName);
                     }
                     else
                     {
@@ -588,13 +588,14 @@ namespace LaunchPortal.ViewModels
 
             // Dispatcher.CurrentDispatcher on a pool thread is that thread's own dispatcher, so
             // every CurrentDispatcher.Invoke in this work item runs its delegate synchronously on
-            // the worker thread, not on the UI thread. That includes the tile clicks below.
+            // the worker thread. The start-up launches are invoked on the UI thread instead, as
+            // the tile clicks need it.
             ThreadPool.QueueUserWorkItem((o) =>
             {
                 VerifyResources();
 
                 NodeDataStorage storage = LoadSettings();
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(() =>
+                Application.Current.Dispatcher.Invoke(new System.Action(() =>
                 {
                     if (storage != null && storage.StartupSettings != null)
                     {
@@ -1796,7 +1797,7 @@ namespace LaunchPortal.ViewModels
                         node.Links[node.Links.Count - 1] = new KeyValuePair<string, string>(string.Format(Properties.Resources.SimStore2020SynchingFormat, 0), node.Links[node.Links.Count - 1].Value);
                         node.OnPropertyChanged("Links");
                     }
-                }));
+                }), System.Windows.Threading.DispatcherPriority.Send);
 
                 SyncSimStore2020();
             }

@@ -536,5 +536,15 @@ namespace LaunchPortal.Views
       LocalClickEventHandler(sender, e); // Dispatcher.BeginInvoke created memory leak
       e.Handled = true;
     }
+
+    /// <summary>
+    /// The delete button of a stored user in the switch-user menu.
+    /// </summary>
+    private void DeleteUserButton_Click(object sender, RoutedEventArgs e)
+    {
+      LocalClickEventHandler(sender, e);
+      (DataContext as MainWindow_VM).DeleteSelectedUser((sender as Button).DataContext as UserListMenuItemModel);
+      e.Handled = true;
+    }
   }
 }

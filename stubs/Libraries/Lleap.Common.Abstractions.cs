@@ -8,7 +8,8 @@ namespace Lleap.Common.Abstractions
     public interface IRegistryKey : IDisposable
     {
         IRegistryKey OpenSubKey(string name, bool writable);
-        IRegistryKey CreateSubKey(string name, bool writable);
+        /// <summary>Creates or opens the subkey, always writable, as its callers write to it.</summary>
+        IRegistryKey CreateSubKey(string name, bool notUsed);
         object GetValue(string name, object defaultValue);
         void SetValue(string name, object value);
         void DeleteValue(string name, bool throwOnMissingValue);
@@ -38,7 +39,7 @@ namespace Lleap.Common.Abstractions
 
             public IRegistryKey OpenSubKey(string name, bool writable) => Wrap(_key.OpenSubKey(name, writable));
 
-            public IRegistryKey CreateSubKey(string name, bool writable) => Wrap(_key.CreateSubKey(name, writable));
+            public IRegistryKey CreateSubKey(string name, bool notUsed) => Wrap(_key.CreateSubKey(name));
 
             public object GetValue(string name, object defaultValue) => _key.GetValue(name, defaultValue);
 

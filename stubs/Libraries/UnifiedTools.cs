@@ -338,11 +338,12 @@ namespace UnifiedTools
         }
 
         /// <summary>
-        /// A link that starts the SonoSim program with the given arguments.
+        /// A link that starts the SonoSim program with the given arguments: its command line, the
+        /// program quoted, which the main window's links start as a command line.
         /// </summary>
         public string GetToolString(string arguments)
         {
-            return "absolute://" + MainExecutable + " " + arguments;
+            return "\"" + MainExecutable + "\" " + arguments;
         }
 
         /// <summary>

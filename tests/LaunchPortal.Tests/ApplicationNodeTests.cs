@@ -99,6 +99,7 @@ namespace LaunchPortal.Tests
             tile.NodeData.DeniedProductVersion = null;
             tile.NodeData.Installers = new List<InstallationManager.InstallationEnum> { InstallationManager.InstallationEnum.SimManager };
             Assert.False(tile.GetIsVisible());
+            Assert.False(new ApplicationNode(tile.NodeData, null).GetIsVisible());
             tile.NodeData.EnabledProductVersion = new List<SpecificProductVersion> { new SpecificProductVersion(InstallationManager.InstallationEnum.SimViewer) };
             Assert.True(tile.GetIsVisible());
         }
@@ -113,7 +114,7 @@ namespace LaunchPortal.Tests
         }
 
         [Fact]
-        public void Click_LaunchesTheProgramWithTheChosenArgumentOption_AndCommandFiles()
+        public void Click_LaunchesTheProgramWithTheChosenArgumentOption_CommandFiles_AndElevatedLinks()
         {
             string folder = Path.Combine(Path.GetTempPath(), "LaunchPortalTests", "Click_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -135,6 +136,13 @@ namespace LaunchPortal.Tests
             File.WriteAllText(commandFile, script + " fromtxt");
             new ApplicationNode(new NodeData { ExecutablePath = commandFile }, null).Click(null);
             Assert.True(WaitFor(Path.Combine(folder, "fromtxt.out")));
+
+            Directory.CreateDirectory(Path.Combine(folder, "logs"));
+            string collect = Path.Combine(folder, "logs", "collect.sh");
+            File.WriteAllText(collect, "#!/bin/sh\ntouch collected.out\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + collect + "\"").WaitForExit();
+            node.Click(new NodeData.ArgumentOption("Collect log files", "relative://tryelevate@" + Path.Combine("logs", "collect.sh")));
+            Assert.True(WaitFor(Path.Combine(folder, "logs", "collected.out")));
         }
     }
 }

@@ -81,7 +81,7 @@ namespace LaunchPortal.Tests
         }
 
         [Fact]
-        public void StoreLLEAPMenuItems_WritesOnlyCustomMenuTilesToTheExtraToolsKey()
+        public void StoreLLEAPMenuItems_WritesOnlyCustomMenuTilesToTheExtraToolsKey_AndRemovingOneWithoutTheKeyIsLogged()
         {
             const string menuKey = @"SOFTWARE\Laerdal Medical\Laerdal Instructor Application\ExtraTools";
             Registry.LocalMachine.CreateSubKey(menuKey).Close();
@@ -101,6 +101,9 @@ namespace LaunchPortal.Tests
 
             storage.Nodes[0].RemoveLLEAPMenuItem();
             Assert.False(storage.Nodes[0].CheckLLEAPMenuItemAvailable());
+
+            Registry.LocalMachine.DeleteSubKeyTree(menuKey);
+            storage.Nodes[0].RemoveLLEAPMenuItem();
         }
     }
 }
