@@ -67,7 +67,7 @@ namespace LaunchPortal.ViewModels
 
         /// <summary>
         /// Recomputes AutoLaunchAppsAvailable from the settings; with addNodes true it also fills
-        /// Nodes, so callers must clear Nodes first to avoid duplicates.
+        /// Nodes, each node once.
         /// </summary>
         private void UpdateVisibility(bool addNodes = false)
         {

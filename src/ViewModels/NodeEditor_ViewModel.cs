@@ -105,22 +105,24 @@ namespace LaunchPortal.ViewModels
 
             this.Executable = targetNode == null ? "" : targetNode.ExecutablePath;
 
-            // Width is mapped back to a column count in steps of 160: up to 160 gives 1, over 640
-            // gives 4, over 480 gives 3, anything else 2. For example a width of 500 gives 3. A
+            // The width of the node's own columns (without the extra ones that the window size gives
+            // a category) is mapped back to a column count in steps of 160: up to 160 gives 1, over
+            // 640 gives 4, over 480 gives 3, anything else 2. For example a width of 500 gives 3. A
             // value of 1 can be set here even though the list offers only 2, 3 and 4.
             int offset = 160;
+            double width = targetNode == null ? 0 : targetNode.NodeData.Columns * (offset + Nodes.NodeData.BaseMargin) - Nodes.NodeData.BaseMargin;
             this.ColumnWidthList.Add(2);
             this.ColumnWidthList.Add(3);
             this.ColumnWidthList.Add(4);
-            if (targetNode != null && targetNode.Width <= offset)
+            if (targetNode != null && width <= offset)
             {
                 ColumnWidth = 1;
             }
-            else if (targetNode != null && targetNode.Width > (offset * 4))
+            else if (targetNode != null && width > (offset * 4))
             {
                 ColumnWidth = 4;
             }
-            else if (targetNode != null && targetNode.Width > (offset * 3))
+            else if (targetNode != null && width > (offset * 3))
             {
                 ColumnWidth = 3;
             }
@@ -468,8 +470,8 @@ namespace LaunchPortal.ViewModels
                     this.TargetNode.NodeData.Image = this.ImageSourceData;
                     this.TargetNode.NodeData.ExecutablePath = this.Executable;
                     // Moving to another category means finding the sibling of the current parent
-                    // by display name, then re-pointing ParentID and moving the node between child
-                    // lists. If no name matches, the node stays where it is.
+                    // by display name, then re-pointing ParentID and Parent and moving the node
+                    // between child lists. If no name matches, the node stays where it is.
                     if (this.TargetNode.Parent != null && this.TargetNode.Parent.Parent != null)
                     {
                         foreach (ApplicationNode childNode in this.TargetNode.Parent.Parent.ChildNodes)
@@ -479,6 +481,7 @@ namespace LaunchPortal.ViewModels
                                 this.TargetNode.NodeData.ParentID = childNode.NodeData.ID;
                                 this.TargetNode.Parent.ChildNodes.Remove(this.TargetNode);
                                 childNode.ChildNodes.Add(this.TargetNode);
+                                this.TargetNode.Parent = childNode;
                                 break;
                             }
                         }
@@ -536,6 +539,17 @@ namespace LaunchPortal.ViewModels
             Window.Close();
         }
 
+        /// <summary>
+        /// The form for a new tile or category (the "+" node, whose editor is kept) opens empty.
+        /// </summary>
+        public override void OnShow()
+        {
+            if (this.TargetNode == null)
+            {
+                this.Clear();
+            }
+        }
+
         private void BrowseImage()
         {
             System.Windows.Forms.OpenFileDialog ofd = new System.Windows.Forms.OpenFileDialog
@@ -590,6 +604,7 @@ namespace LaunchPortal.ViewModels
             this.ColumnZoom = "100 %";
             this.ImageSourceData = "";
             this.Executable = "";
+            this.IsAvailableInLLEAPMenu = false;
             this.TargetNode = null;
         }
     }

@@ -247,7 +247,8 @@ namespace LaunchPortal.ViewModels
 					//beta-mode means no UI for setting the cache age
 					var updatedStorage = Handler.LoadSettings();
 					updatedStorage.UpdateSettings.LocalCacheMaxAgeHours = storage.UpdateSettings.LocalCacheMaxAgeHours;
-					Handler.SaveSettings(updatedStorage);
+					storage.UpdateSettings = updatedStorage.UpdateSettings;
+					Handler.SaveSettings(storage);
 				}
 				else
 					Handler.SaveSettings(storage);
@@ -266,9 +267,10 @@ namespace LaunchPortal.ViewModels
 		}
 		private void OnCancelCommand(object o)
 		{
-      // Re-loading from the system drops the edits made to storage; the returned settings are not
-      // kept here.
-      Handler.LoadSettings();//cancel settings by re-loading the settings from system
+      // Re-loading from the system drops the edits made to the update settings; the re-loaded ones
+      // go back into the settings that the tiles hold, which are saved again.
+      storage.UpdateSettings = Handler.LoadSettings().UpdateSettings;//cancel settings by re-loading the settings from system
+      Handler.SaveSettings(storage);
 			Window.Close();
 		}
 		public override void OnShow()

@@ -1,7 +1,9 @@
 // Stand-in for the maker's UnifiedTranslation library (outside code that can't be had), written from
-// the program's calls: the user-interface culture from the start arguments, and translated texts
-// looked up in the starting program's own string resources (Properties/Resources).
+// the program's calls: the user-interface culture from the start arguments, the library's own texts
+// of the data folders, and translated texts looked up in the starting program's own string
+// resources (Properties/Resources).
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using System.Resources;
@@ -41,11 +43,34 @@ namespace UnifiedTranslation
         }
 
         /// <summary>
-        /// The text of the key in the starting program's "Properties.Resources" for the culture,
-        /// or the key itself when there is none.
+        /// The library's own texts of the data folders, by FileLocationEnum name.
+        /// </summary>
+        private static readonly Dictionary<string, string> FileLocationTexts = new Dictionary<string, string>
+        {
+            { "SimDesignerSys", "System files" },
+            { "UserXMLAssets", "Simulation files" },
+            { "Source", "Source files" },
+            { "SimSettingsPath", "Simulation settings" },
+            { "MonitorLayoutFile", "Patient monitor layouts" },
+            { "AppData", "Application data" },
+            { "LSHFileStorage", "Launcher settings" },
+        };
+
+        /// <summary>
+        /// A data folder's text for "FileLocationEnumDisplayName_NAME" or "FileLocationEnum_NAME";
+        /// otherwise the text of the key in the starting program's "Properties.Resources" for the
+        /// culture, or the key itself when there is none.
         /// </summary>
         public static string TranslatePresentation(string key, CultureInfo culture)
         {
+            foreach (string prefix in new[] { "FileLocationEnumDisplayName_", "FileLocationEnum_" })
+            {
+                if (key.StartsWith(prefix) && FileLocationTexts.TryGetValue(key.Substring(prefix.Length), out string text))
+                {
+                    return text;
+                }
+            }
+
             Assembly program = Assembly.GetEntryAssembly();
             if (program == null)
             {

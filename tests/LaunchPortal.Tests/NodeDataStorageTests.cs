@@ -81,6 +81,29 @@ namespace LaunchPortal.Tests
         }
 
         [Fact]
+        public void EnforceSettings_AddsTheAutoLaunchRunEntryWhenOn_AndRemovesItWhenOff()
+        {
+            const string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+            Registry.CurrentUser.CreateSubKey(runKey).Close();
+            var startup = new NodeDataStorage(NodeDataStorage.ExpectedVersion).StartupSettings;
+            Func<bool> hasEntry = () =>
+            {
+                using (var key = Registry.CurrentUser.OpenSubKey(runKey))
+                {
+                    return Array.Exists(key.GetValueNames(), n => ((string)key.GetValue(n)).EndsWith("\" /autolaunch"));
+                }
+            };
+
+            startup.LaunchLSHAtStartup = true;
+            startup.EnforceSettings();
+            Assert.True(hasEntry());
+
+            startup.LaunchLSHAtStartup = false;
+            startup.EnforceSettings();
+            Assert.False(hasEntry());
+        }
+
+        [Fact]
         public void StoreLLEAPMenuItems_WritesOnlyCustomMenuTilesToTheExtraToolsKey_AndRemovingOneWithoutTheKeyIsLogged()
         {
             const string menuKey = @"SOFTWARE\Laerdal Medical\Laerdal Instructor Application\ExtraTools";
