@@ -795,10 +795,13 @@ namespace LaunchPortal.ViewModels
 
             try
             {
-                // delete the installer after install is done
+                // delete a downloaded installer after install is done; a local one (no download address) stays
                 Log.Info("Cleanup targetfile and partial storage location");
 
-                File.Delete(targetFile);
+                if (downloadURL != null)
+                {
+                    File.Delete(targetFile);
+                }
 
                 if (downloader != null)
                 {

@@ -378,14 +378,15 @@ namespace LaunchPortal.ViewModels
                     if (installedUpdates.ContainsKey(model.Title))
                     {
                         // The old model is reused only when info and both versions are unchanged,
-                        // and it can still download or install. Otherwise the freshly built model
-                        // replaces it.
+                        // and it can still download or install, or is downloading. Otherwise the
+                        // freshly built model replaces it.
                         if (installedUpdates[model.Title].Info == model.Info &&
                             installedUpdates[model.Title].AvailableVersion == model.AvailableVersion &&
                             installedUpdates[model.Title].CurrentVersion == model.CurrentVersion)
                         {
                             if (installedUpdates[model.Title].AllowDownload == true ||
-                                installedUpdates[model.Title].AllowInstall == true)
+                                installedUpdates[model.Title].AllowInstall == true ||
+                                installedUpdates[model.Title].ShowProgress == true)
                             {
                                 model = installedUpdates[model.Title];
                             }
