@@ -529,7 +529,8 @@ namespace UpdaterHelper
         }
 
         /// <summary>
-        /// Stops a running download; what has arrived is kept for resuming.
+        /// Stops a running download, which then reports its end through DownloadError; what has
+        /// arrived is kept for resuming.
         /// </summary>
         public void Close()
         {
@@ -563,20 +564,16 @@ namespace UpdaterHelper
                         DownloadHttp(url, info, token);
                     }
                 }
-                if (token.IsCancellationRequested)
-                {
-                    return;
-                }
+                token.ThrowIfCancellationRequested();
                 Raise(() => ProgressChanged?.Invoke(info.position, info.size));
                 Raise(() => DownloadComplete?.Invoke(info, new AsyncCompletedEventArgs(null, false, info)));
             }
             catch (Exception ex)
             {
-                if (token.IsCancellationRequested)
+                if (!token.IsCancellationRequested)
                 {
-                    return;
+                    Serilog.Log.Error(ex, "Download of {Url} failed", url);
                 }
-                Serilog.Log.Error(ex, "Download of {Url} failed", url);
                 Raise(() => DownloadError?.Invoke(ex.Message));
             }
         }
