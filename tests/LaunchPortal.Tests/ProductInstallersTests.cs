@@ -36,8 +36,9 @@ namespace LaunchPortal.Tests
             var installers = new ProductInstallers();
             try
             {
-                // The product view models that follow need WPF, which this machine lacks.
-                try { installers.UpdateAvailableUpdates(true); } catch (Exception) { }
+                // The product view models that follow need WPF, which this machine lacks: the one failure expected.
+                var missing = Assert.Throws<FileNotFoundException>(() => installers.UpdateAvailableUpdates(true));
+                Assert.StartsWith("PresentationFramework,", missing.FileName);
             }
             finally
             {
