@@ -53,6 +53,10 @@ namespace LaunchPortal.Nodes
             // In edit mode only the node editor opens. Other editors ignore the click.
             if (EditMode && !(ViewModel is NodeEditor_ViewModel))
                 return;
+            // The "+" form is built on each click, on the category's current name and the current
+            // categories.
+            if (ViewModel is NodeEditor_ViewModel addForm && addForm.TargetNode == null && Parent != null)
+                ViewModel = new NodeEditor_ViewModel(_handler, Parent.Parent == null, null) { Category = Parent.DisplayName };
 
             EditorWindow = new EditorWindow(_lleapEventHubHandlerService)
             {

@@ -1367,8 +1367,9 @@ namespace LaunchPortal.ViewModels
                 }
 
                 // An unmatched custom node is added only when its DisplayName is set. Light
-                // layout-only entries whose ID no longer exists are dropped.
-                if (!found && customNode.DisplayName != null)
+                // layout-only entries (read back with an empty DisplayName) whose ID no longer
+                // exists are dropped.
+                if (!found && !string.IsNullOrEmpty(customNode.DisplayName))
                 {
                     storage.Nodes.Add(customNode);
                     customNode.IsCustom = true;
@@ -2350,8 +2351,9 @@ namespace LaunchPortal.ViewModels
                 IsVerifyingResources = true;
             }));
 
-            // The handler posts each path the location manager reports to VerificationPath.
-            FolderPathEditor_ViewModel.FileLocationManager.WorkingPathEvent += (s) =>
+            // The handler posts each path the location manager reports to VerificationPath, until
+            // the checks below are done.
+            System.Action<string> showPath = (s) =>
             {
                 Log.Info("Path: " + s);
                 System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action<string>((str) =>
@@ -2359,6 +2361,7 @@ namespace LaunchPortal.ViewModels
                     VerificationPath = str;
                 }), s);
             };
+            FolderPathEditor_ViewModel.FileLocationManager.WorkingPathEvent += showPath;
 
             try
             {
@@ -2419,6 +2422,7 @@ namespace LaunchPortal.ViewModels
 
             Log.Info("Verifying paths");
             List<string> badPaths = FolderPathEditor_ViewModel.FileLocationManager.VerifyPaths();
+            FolderPathEditor_ViewModel.FileLocationManager.WorkingPathEvent -= showPath;
 
             System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(() =>
             {

@@ -1052,10 +1052,12 @@ namespace LaunchPortal.ViewModels
 
         /// <summary>
         /// The wizard's abort of a download, and its clearing of a download when the local version
-        /// is chosen: the download stops and its row and files are removed.
+        /// is chosen: the download stops, leaves the wizard's downloading list, and its row and
+        /// files are removed.
         /// </summary>
         private void RemoveProductDownload(ProductInstaller_ViewModel product)
         {
+            ProductsInstallationData.DownloadingProducts.RemoveAll(p => p.Name == product.Name);
             if (AutoUpdateManager.Get().Downloaders.TryGetValue(product.Name, out var downloader))
             {
                 downloader.Close();
