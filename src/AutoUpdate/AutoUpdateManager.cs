@@ -176,7 +176,7 @@ namespace LaunchPortal.AutoUpdate {
 
                 }
             } catch (Exception ex) {
-                Console.WriteLine(ex.ToString());
+                Log.Error("Error: " + ex.ToString());
             }
         }
 

@@ -54,7 +54,7 @@ namespace LaunchPortal.AutoUpdate
                         return s.Substring("null".Length);
                     }
 
-                    if (char.IsNumber(s[0]))
+                    if (char.IsNumber(s[0]) || s[0] == '-')
                     {
                         return ParseValueContent(s, false);
                     }
@@ -132,6 +132,7 @@ namespace LaunchPortal.AutoUpdate
 
             bool quote = insideString;
             bool escape = false;
+            string hex = null;
             int kount = 0;
 
             foreach (var c in s)
@@ -146,9 +147,19 @@ namespace LaunchPortal.AutoUpdate
                 }
                 else if (insideString)
                 {
-                    if (escape)
+                    if (hex != null)
                     {
-                        // \n and \r are decoded; any other escaped character (\" \\ \/) stands for itself
+                        // the four hex digits of a \u escape
+                        hex += c;
+                        if (hex.Length == 4)
+                        {
+                            temp += (char)Convert.ToInt32(hex, 16);
+                            hex = null;
+                        }
+                    }
+                    else if (escape)
+                    {
+                        // \n \r \t and \uXXXX are decoded; any other escaped character (\" \\ \/) stands for itself
                         switch (c)
                         {
                             case 'n':
@@ -156,6 +167,12 @@ namespace LaunchPortal.AutoUpdate
                                 break;
                             case 'r':
                                 temp += "\r";
+                                break;
+                            case 't':
+                                temp += "\t";
+                                break;
+                            case 'u':
+                                hex = "";
                                 break;
                             default:
                                 temp += c;

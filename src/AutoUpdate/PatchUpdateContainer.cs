@@ -182,18 +182,20 @@ namespace LaunchPortal.AutoUpdate
                 WebRequest wr = WebRequest.Create(System.Uri.EscapeUriString(URL));
                 wr.Timeout = 1000;
                 wr.Headers.Add("Accept-Encoding", "gzip, deflate");
-                System.Net.WebResponse response = wr.GetResponse();
+                using System.Net.WebResponse response = wr.GetResponse();
                 if (URL.ToLower().StartsWith("http"))
                 {
                     response.GetResponseStream().ReadTimeout = 1000;
                 }
                 int read = 1;
                 byte[] buffer = new byte[500000];
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(500000)];
+                Decoder decoder = Encoding.UTF8.GetDecoder(); // keeps a character split between two reads
                 string data = "";
                 while (read > 0)
                 {
                     read = response.GetResponseStream().Read(buffer, 0, 500000);
-                    data += Encoding.UTF8.GetString(buffer, 0, read);
+                    data += new string(chars, 0, decoder.GetChars(buffer, 0, read, chars, 0));
                 }
                 response.Close();
                 return data;

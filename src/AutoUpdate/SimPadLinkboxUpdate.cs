@@ -57,7 +57,7 @@ namespace LaunchPortal.AutoUpdate
             try
             {
                 Log.Info("Copy downloaded file to " + newFile);
-                File.Copy(file, newFile);
+                File.Copy(file, newFile, true);
 
                 Log.Info("Clean up downloaded files");
                 List<string> files = Directory.GetFiles(path, "*_" + type + ".*").ToList();

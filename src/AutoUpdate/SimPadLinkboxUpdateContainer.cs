@@ -251,15 +251,22 @@ namespace LaunchPortal.AutoUpdate
                                     onlineVersion.CurrentVersion = v != null ? v.ToString() : null;
 
                                     //Get the size
-                                    WebRequest req = WebRequest.Create(onlineVersion.URL);
-                                    req.Method = "HEAD";
-                                    using (WebResponse resp = req.GetResponse())
+                                    try
                                     {
-                                        long contentLength;
-                                        if (long.TryParse(resp.Headers.Get("Content-Length"), out contentLength))
+                                        WebRequest req = WebRequest.Create(onlineVersion.URL);
+                                        req.Method = "HEAD";
+                                        using (WebResponse resp = req.GetResponse())
                                         {
-                                            onlineVersion.Size = contentLength;
+                                            long contentLength;
+                                            if (long.TryParse(resp.Headers.Get("Content-Length"), out contentLength))
+                                            {
+                                                onlineVersion.Size = contentLength;
+                                            }
                                         }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Log.Error(ex, "Unable to get the size of " + onlineVersion.URL);
                                     }
 
                                     availableOnlineUpdates.Add(onlineVersion);
@@ -309,7 +316,7 @@ namespace LaunchPortal.AutoUpdate
                     File.Delete(scriptPath);
                 }
 
-                var p = new Process();
+                using var p = new Process();
                 p.StartInfo = new ProcessStartInfo(programPath7z, String.Format(@"e -y ""{0}"" ""-o{1}"" vs2_sysversion", filename, tempFolder))
                 {
                     CreateNoWindow = true,
@@ -336,7 +343,7 @@ namespace LaunchPortal.AutoUpdate
                     //4.0.6.0
                     Version.TryParse(versionString, out outVersion);
 
-                    return outVersion;
+                    return outVersion ?? new Version();
                 }
                 else
                 {

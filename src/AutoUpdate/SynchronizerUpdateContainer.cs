@@ -46,7 +46,7 @@ namespace LaunchPortal.AutoUpdate
                     startInfo.FileName = portalExe;
                     startInfo.Arguments = info.Arguments;
 
-                    Process myProcess = Process.Start(startInfo);
+                    using Process myProcess = Process.Start(startInfo);
                     // Blocks the caller with no timeout until the store tool exits.
                     myProcess.WaitForExit();
                     
@@ -170,7 +170,7 @@ namespace LaunchPortal.AutoUpdate
                 startInfo.FileName = portalExe;
                 startInfo.Arguments = info.Arguments;
                 
-                Process myProcess2 = Process.Start(startInfo);
+                using Process myProcess2 = Process.Start(startInfo);
                 // Blocks until the sync finishes; does nothing when SimStore.exe is missing.
                 myProcess2.WaitForExit();
             }

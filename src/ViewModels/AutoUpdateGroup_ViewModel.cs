@@ -38,8 +38,8 @@ namespace LaunchPortal.ViewModels
                 model.DownloadErrorEvent += Model_DownloadErrorEvent;
                 model.DownloadedEvent += Model_DownloadedEvent;
                 model.CurrentVersion = update.CurrentVersion;
-                // Every member shows the first update's version as available, not its own.
-                model.AvailableVersion = updates.FirstOrDefault()?.Version;
+                // Every member shows its own update's version as available.
+                model.AvailableVersion = update.Version;
 
                 GroupMembers.Add((model, update));
             }

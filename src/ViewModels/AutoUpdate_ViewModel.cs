@@ -266,8 +266,8 @@ namespace LaunchPortal.ViewModels
 
                         using (WebResponse webResponse = webRequest.GetResponse())
                         {
-                            int contentLength;
-                            if (int.TryParse(webResponse.Headers.Get("Content-Length"), out contentLength))
+                            long contentLength;
+                            if (long.TryParse(webResponse.Headers.Get("Content-Length"), out contentLength))
                             {
                                 Size = AutoUpdateManager.Get().GetSizeString(contentLength);
                                 DownloadSize = contentLength;
@@ -313,8 +313,8 @@ namespace LaunchPortal.ViewModels
 
                         using (WebResponse webResponse = webRequest.GetResponse())
                         {
-                            int contentLength;
-                            if (int.TryParse(webResponse.Headers.Get("Content-Length"), out contentLength))
+                            long contentLength;
+                            if (long.TryParse(webResponse.Headers.Get("Content-Length"), out contentLength))
                             {
                                 Size = AutoUpdateManager.Get().GetSizeString(contentLength);
                             }
@@ -531,7 +531,7 @@ namespace LaunchPortal.ViewModels
         {
             try
             {
-                Process process = Process.Start(
+                using Process process = Process.Start(
                                 new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%windir%") + @"\sysnative\cmd.exe")
                                 {
                                     Arguments = "/C " + url.Substring(CMD_PREFIX.Length),
@@ -607,7 +607,7 @@ namespace LaunchPortal.ViewModels
             manager.SetUpdateChoice(UpdaterManager.UpdateChoiceEnum.Download, version);
             string url = this.downloadURL;
 
-            if (url.ToLower().StartsWith(CMD_PREFIX))
+            if (url != null && url.ToLower().StartsWith(CMD_PREFIX))
             {
                 url = this.GetCommandUrl(url);
             }
@@ -618,7 +618,7 @@ namespace LaunchPortal.ViewModels
                 downloadSeparate = info.IsDownloadSeparate();
             }
 
-            if (downloadSeparate && url.ToLower().StartsWith(@"http"))
+            if (downloadSeparate && url != null && url.ToLower().StartsWith(@"http"))
             {
                 this.DownloadHttp(url);
             }

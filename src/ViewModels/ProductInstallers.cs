@@ -450,7 +450,7 @@ namespace LaunchPortal.ViewModels
                 WebRequest WR = WebRequest.Create(Uri.EscapeUriString(URL));
                 WR.Timeout = 1000;
                 WR.Headers.Add("Accept-Encoding", "gzip, deflate");
-                WebResponse x = WR.GetResponse();
+                using WebResponse x = WR.GetResponse();
 
                 if (URL.ToLower().StartsWith("http"))
                 {
@@ -595,7 +595,7 @@ namespace LaunchPortal.ViewModels
                 string line = "";
 
                 string lastline = "";
-                Process process = Process.Start(statusProcessStartInfo);
+                using Process process = Process.Start(statusProcessStartInfo);
                 while (!process.StandardOutput.EndOfStream)
                 {
                     line = process.StandardOutput.ReadLine();

@@ -124,12 +124,11 @@ namespace LaunchPortal.ViewModels
                 string[] args = Environment.GetCommandLineArgs();
                 for (int i = 0; i < args.Length; i++)
                 {
-                    if (args[i].Equals("/firstbootmessage"))
+                    if (args[i].Equals("/firstbootmessage") && i + 1 < args.Length)
                     {
                         ShowFirstBootMessage = true;
-                        // Reads the argument after the switch as the command. If
-                        // "/firstbootmessage" is the last argument this index is out of range, and
-                        // the outer catch shows the exception in a message box.
+                        // Reads the argument after the switch as the command; a switch with no
+                        // argument after it is passed over.
                         string command = args[i + 1].Trim();
                         try
                         {
@@ -137,7 +136,7 @@ namespace LaunchPortal.ViewModels
                             // resolves only for a 32-bit process on 64-bit Windows; elsewhere
                             // Process.Start throws, the error is logged and FirstBootMessage stays
                             // null.
-                            Process p = Process.Start(new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe")
+                            using Process p = Process.Start(new ProcessStartInfo(Environment.ExpandEnvironmentVariables("%windir%") + "\\sysnative\\cmd.exe")
                             {
                                 Arguments = "/C " + command,
                                 CreateNoWindow = true,

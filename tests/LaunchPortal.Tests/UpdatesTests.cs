@@ -70,6 +70,14 @@ namespace LaunchPortal.Tests
         }
 
         [Fact]
+        public void SimPadFeed_DecodesTabAndUnicodeEscapes()
+        {
+            var feed = JSON.Parse("{\"info\":\"a\\tb \\u00e9t\\u00E9\"}");
+
+            Assert.Equal("a\tb \u00e9t\u00e9", feed.Children["info"].Value);
+        }
+
+        [Fact]
         public void ExtractSPUVersion_ReadsTheVersionAfterTheLastDash()
         {
             string sfnw = ApplicationNodeTests.Install(InstallationManager.InstallationEnum.SFNW);
