@@ -64,6 +64,7 @@ namespace LaunchPortal
             }
             catch (Exception e)
             {
+                Log.Error(e, "Exception");
                 // Re-enables the window whenever starting fails, whether or not it was disabled.
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { System.Windows.Application.Current.MainWindow.IsEnabled = true; }));
             }
@@ -90,7 +91,7 @@ namespace LaunchPortal
                         // "C:\a b\x.exe", quotes included, and the arguments are -p 1.
                         if (fullAppPath.ToLower().EndsWith(".txt"))
                         {
-                            var fileContent = File.ReadAllText(fullAppPath);
+                            var fileContent = File.ReadAllText(fullAppPath).Trim();
 
                             var myFile = NextWord(fileContent);
 
@@ -193,6 +194,7 @@ namespace LaunchPortal
                     }
                     catch (Exception ex)
                     {
+                        Log.Error(ex, "Exception");
                     }
                 });
             }

@@ -44,8 +44,11 @@ namespace LaunchPortal.News {
 				// an empty result.
 				req.Timeout = 1000;
 				req.Headers.Add("Accept-Encoding", "gzip, deflate");
+				if (req is HttpWebRequest httpReq) {
+					httpReq.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+				}
 
-				WebResponse resp = req.GetResponse();
+				using WebResponse resp = req.GetResponse();
 				if (URL.ToLower().StartsWith("http")) {
 					resp.GetResponseStream().ReadTimeout = 1000;
                 }
@@ -53,12 +56,14 @@ namespace LaunchPortal.News {
 				int bytesRead = 1;
 				byte[] buf = new byte[500000];
 				string ret = "";
-				// Reads until the stream ends; a multibyte UTF-8 character split across two reads
-				// would be decoded in halves.
+				// Reads until the stream ends and decodes the bytes once, so a multibyte UTF-8
+				// character split across two reads stays whole.
+				var bytes = new MemoryStream();
 				while (bytesRead > 0) {
 					bytesRead = resp.GetResponseStream().Read(buf, 0, 500000);
-					ret += Encoding.UTF8.GetString(buf, 0, bytesRead);
+					bytes.Write(buf, 0, bytesRead);
                 }
+				ret = Encoding.UTF8.GetString(bytes.ToArray());
 				resp.Close();
 				return ret;
 

@@ -84,7 +84,7 @@ namespace SapsCommonResources
 
         public Boolean? showThisDialog()
         {
-            Object lastSelectedValue = null;
+            Object lastSelectedValue = "notSetYet";
 
             try
             {

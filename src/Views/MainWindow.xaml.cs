@@ -252,11 +252,13 @@ namespace LaunchPortal.Views
             {
               isInsideQuote = !isInsideQuote;
             }
+
+            prevChar = commandLine[i];
           }
 
           if (delimiter == -1)
           {
-            fileName = commandLine;
+            fileName = commandLine.StartsWith("\"") && commandLine.EndsWith("\"") && commandLine.Length > 2 ? commandLine.Substring(1, commandLine.Length - 2) : commandLine;
           }
           else
           {
@@ -355,11 +357,13 @@ namespace LaunchPortal.Views
       }
       else
       {
-        Left = _currentScreen.WorkingArea.Left;
-        Top = _currentScreen.WorkingArea.Top;
-        MaxHeight = _currentScreen.WorkingArea.Height;
-        Height = _currentScreen.WorkingArea.Height;
-        Width = _currentScreen.WorkingArea.Width;
+        // WorkingArea is in device pixels; the window's bounds are in device independent units.
+        var toUnits = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice ?? Matrix.Identity;
+        Left = _currentScreen.WorkingArea.Left * toUnits.M11;
+        Top = _currentScreen.WorkingArea.Top * toUnits.M22;
+        MaxHeight = _currentScreen.WorkingArea.Height * toUnits.M22;
+        Height = _currentScreen.WorkingArea.Height * toUnits.M22;
+        Width = _currentScreen.WorkingArea.Width * toUnits.M11;
       }
 
       if (DataContext is not null)

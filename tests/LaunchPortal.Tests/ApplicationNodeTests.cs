@@ -136,6 +136,9 @@ namespace LaunchPortal.Tests
             File.WriteAllText(commandFile, script + " fromtxt");
             new ApplicationNode(new NodeData { ExecutablePath = commandFile }, null).Click(null);
             Assert.True(WaitFor(Path.Combine(folder, "fromtxt.out")));
+            File.WriteAllText(commandFile, script + "\r\n");
+            new ApplicationNode(new NodeData { ExecutablePath = commandFile }, null).Click(null);
+            Assert.True(WaitFor(Path.Combine(folder, ".out")));
 
             Directory.CreateDirectory(Path.Combine(folder, "logs"));
             string collect = Path.Combine(folder, "logs", "collect.sh");
