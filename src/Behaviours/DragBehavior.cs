@@ -78,6 +78,8 @@ namespace LaunchPortal.Behaviours
             {
                 if ((bool)args.NewValue)
                 {
+                    // Each element gets its own track; the metadata's default list is shared.
+                    element.SetValue(DragTrackProperty, new List<Point>());
                     element.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
                     element.PreviewMouseLeftButtonUp += OnPreviewMouseLeftButtonUp;
                     element.PreviewMouseMove += OnPreviewMouseMove;
@@ -266,7 +268,7 @@ namespace LaunchPortal.Behaviours
                 for (int i = 0; i < _scrollViewers.Count; ++i)
                 {
                     var sv = _scrollViewers[i] as ScrollViewer;
-                    if (track.Count > 2)
+                    if (track.Count > 1)
                     {
                         var ptLast = track[track.Count - 2];
                         var ptNow = track[track.Count - 1];

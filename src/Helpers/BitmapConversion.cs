@@ -43,8 +43,12 @@ namespace LaunchPortal.Helpers {
 				return null;
 			}
 			
-			// The decoded image is copied to a frozen WPF bitmap; the source stream is left open.
-			return ((Bitmap)Image.FromStream(stream)).ToWpfBitmap();
+			// The decoded image is copied to a frozen WPF bitmap, so the source stream and the
+			// decoded image are released.
+			using (stream)
+			using (var bitmap = (Bitmap)Image.FromStream(stream)) {
+				return bitmap.ToWpfBitmap();
+			}
 		}
 
 		public static Bitmap ToWinFormsBitmap(this BitmapSource bitmapsource) {

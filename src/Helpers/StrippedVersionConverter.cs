@@ -17,7 +17,7 @@ namespace LaunchPortal.Helpers {
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
-			return new NotImplementedException();
+			throw new NotImplementedException();
 		}
 	}
 }

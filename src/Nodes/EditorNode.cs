@@ -50,8 +50,9 @@ namespace LaunchPortal.Nodes
         }
         public override void Click(object data)
         {
-            // In edit mode only the node editor opens. Other editors ignore the click.
-            if (EditMode && !(ViewModel is NodeEditor_ViewModel))
+            // In edit mode only the node editor opens. Other editors ignore the click, as does a
+            // node whose editor view model was not found.
+            if (!(ViewModel is Editor_ViewModel) || EditMode && !(ViewModel is NodeEditor_ViewModel))
                 return;
             // The "+" form is built on each click, on the category's current name and the current
             // categories.

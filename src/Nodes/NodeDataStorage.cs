@@ -180,8 +180,8 @@ namespace LaunchPortal.Nodes
 
                         if (File.Exists(filePath))
                         {
-                            // The file stream passed to Deserialize is not disposed here.
-                            LSHnodeStorage.Add(serializer.Deserialize(File.OpenRead(filePath)) as NodeDataStorage);
+                            using FileStream reader = File.OpenRead(filePath);
+                            LSHnodeStorage.Add(serializer.Deserialize(reader) as NodeDataStorage);
                         }
                     }
                 }
@@ -673,7 +673,8 @@ namespace LaunchPortal.Nodes
         /// </summary>
         public bool CheckLLEAPMenuItemAvailable()
         {
-            String[] menuItems = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true).GetSubKeyNames();
+            using IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
+            String[] menuItems = key.GetSubKeyNames();
             foreach (String s in menuItems)
             {
                 if (s.Equals(ID))
@@ -686,8 +687,8 @@ namespace LaunchPortal.Nodes
 
         public void AddLLEAPMenuItem()
         {
-            IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
-            IRegistryKey newKey = key.CreateSubKey(ID, false);
+            using IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
+            using IRegistryKey newKey = key.CreateSubKey(ID, false);
             // Newlines used to wrap tile captions become spaces for the single-line menu label.
             newKey.SetValue("DisplayName", DisplayName.Replace("\n", " "));
             newKey.SetValue("Command", ExecutablePath);
@@ -702,7 +703,7 @@ namespace LaunchPortal.Nodes
         {
             try
             {
-                IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
+                using IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
                 String[] menuItems = key.GetSubKeyNames();
                 foreach (String s in menuItems)
                 {
@@ -721,7 +722,7 @@ namespace LaunchPortal.Nodes
 
         public static void RemoveAllLLEAPMenuItems()
         {
-            IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
+            using IRegistryKey key = RegistryAccessor.LocalMachine.OpenSubKey(LLEAPMenuKey, true);
             String[] menuItems = key.GetSubKeyNames();
             foreach (String s in menuItems)
             {

@@ -49,10 +49,11 @@ namespace LaunchPortal.Nodes
             System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DoThreadedTick));
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void DoThreadedTick(object o)
         {
             // Ticks within 30 seconds of the last completed scan return at once; _lastCheck is
-            // only set once a scan actually starts.
+            // only set once a scan actually starts. Queued ticks run one at a time.
             if (DateTime.Now - _lastCheck < new TimeSpan(0, 0, 30))
             {
                 // This method is pretty expensive for no real benefits. Hence this artificial wait will improve LSH's overall performance
@@ -222,8 +223,12 @@ namespace LaunchPortal.Nodes
                     }
                     if (stream != null)
                     {
-                        var bitmapSource = BitmapConversion.ToWpfBitmap(System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap);
-                        return bitmapSource;
+                        using (stream)
+                        using (var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap)
+                        {
+                            var bitmapSource = BitmapConversion.ToWpfBitmap(bitmap);
+                            return bitmapSource;
+                        }
                     }
                     return null;
                 }
@@ -247,8 +252,12 @@ namespace LaunchPortal.Nodes
                     }
                     if (stream != null)
                     {
-                        var bitmapSource = BitmapConversion.ToWpfBitmap(System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap);
-                        return bitmapSource;
+                        using (stream)
+                        using (var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap)
+                        {
+                            var bitmapSource = BitmapConversion.ToWpfBitmap(bitmap);
+                            return bitmapSource;
+                        }
                     }
                     return null;
                 }

@@ -49,11 +49,11 @@ namespace LaunchPortal.Nodes {
 		}
 
 		/// <summary>
-		/// Runs on a thread-pool thread; 0.020 matches the 20 ms timer period rather than measuring
-		/// elapsed time.
+		/// Runs on a thread-pool thread and hands the pulse to the UI thread, where the tile is read;
+		/// 0.020 matches the 20 ms timer period rather than measuring elapsed time.
 		/// </summary>
 		static void OnPulseTick(object state) {
-			((UpdateNode)state).Pulse(0.020);
+			System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => ((UpdateNode)state).Pulse(0.020)));
 		}
 
 		private void Pulse(double seconds) {
