@@ -174,9 +174,9 @@ namespace LaunchPortal
                                 }
                                 catch (Exception ex)
                                 {
-                                    // If the user declines the elevation prompt, nothing starts;
+                                    // If the user declines the elevation prompt (ERROR_CANCELLED, 1223), nothing starts;
                                     // any other failure retries without elevation.
-                                    if (!ex.Message.Contains("canceled by the user"))
+                                    if (!(ex is System.ComponentModel.Win32Exception win32 && win32.NativeErrorCode == 1223))
                                     {
                                         psi.Verb = "";
                                         proc = Process.Start(psi);

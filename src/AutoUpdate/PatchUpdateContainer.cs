@@ -182,6 +182,10 @@ namespace LaunchPortal.AutoUpdate
                 WebRequest wr = WebRequest.Create(System.Uri.EscapeUriString(URL));
                 wr.Timeout = 1000;
                 wr.Headers.Add("Accept-Encoding", "gzip, deflate");
+                if (wr is HttpWebRequest httpWr)
+                {
+                    httpWr.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                }
                 using System.Net.WebResponse response = wr.GetResponse();
                 if (URL.ToLower().StartsWith("http"))
                 {

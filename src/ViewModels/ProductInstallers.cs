@@ -450,6 +450,10 @@ namespace LaunchPortal.ViewModels
                 WebRequest WR = WebRequest.Create(Uri.EscapeUriString(URL));
                 WR.Timeout = 1000;
                 WR.Headers.Add("Accept-Encoding", "gzip, deflate");
+                if (WR is HttpWebRequest httpWR)
+                {
+                    httpWR.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+                }
                 using WebResponse x = WR.GetResponse();
 
                 if (URL.ToLower().StartsWith("http"))
