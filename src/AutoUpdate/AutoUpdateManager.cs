@@ -58,9 +58,7 @@ namespace LaunchPortal.AutoUpdate {
         }
 
         public string GetTargetFile(string title, string url, string version) {
-            string downloadTargetDir = Path.Combine(new[] {
-                Path.Combine(Path.GetTempPath(), "Zalrevel Medical", "Updater"),
-            });
+            string downloadTargetDir = Path.Combine(Path.GetTempPath(), "Zalrevel Medical", "Updater");
 
             Directory.CreateDirectory(downloadTargetDir);
             if (url == null) {

@@ -156,9 +156,7 @@ namespace LaunchPortal.AutoUpdate
 
         private static string GetLastCheckStorageFile(UpdaterManager.BetaBehaviourEnum betaBehaviour, string betaLocation)
         {
-            string downloadTargetDir = Path.Combine(new[] {
-                Path.Combine(Path.GetTempPath(), "Zalrevel Medical", "Updater"),
-            });
+            string downloadTargetDir = Path.Combine(Path.GetTempPath(), "Zalrevel Medical", "Updater");
             Directory.CreateDirectory(downloadTargetDir);
 
             var file = "Patch_" + betaBehaviour.ToString() + "_" + betaLocation;

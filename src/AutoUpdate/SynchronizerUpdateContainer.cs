@@ -119,10 +119,7 @@ namespace LaunchPortal.AutoUpdate
         
         private static string GetLastCheckStorageFile(string syncName = "SimStore")
         {
-            string folderPath = Path.Combine(new string[]
-                                                 {
-                                                     Path.Combine(Path.GetTempPath(), @"Zalrevel Medical", "Updater"),
-                                                 });
+            string folderPath = Path.Combine(Path.GetTempPath(), @"Zalrevel Medical", "Updater");
             Directory.CreateDirectory(folderPath);
 
             string filename = syncName;
