@@ -87,12 +87,12 @@ namespace LaunchPortal.AutoUpdate {
 
 
 
-            Downloader td = new Downloader();
-            td.DownloadComplete += downloader_DownloadComplete;
-            td.DownloadError += downloader_DownloadError;
-            Version v = new Version();
+            Downloader downloader = new Downloader();
+            downloader.DownloadComplete += downloader_DownloadComplete;
+            downloader.DownloadError += downloader_DownloadError;
+            Version downloadVersion = new Version();
             try {
-                v = new Version(version);
+                downloadVersion = new Version(version);
             } catch {
 
             }
@@ -101,9 +101,9 @@ namespace LaunchPortal.AutoUpdate {
                 return null;
             }
 
-            td.Download(new Uri(url), targetFile, v);
-            Downloaders[installationName] = td;
-            return td;
+            downloader.Download(new Uri(url), targetFile, downloadVersion);
+            Downloaders[installationName] = downloader;
+            return downloader;
         }
 
         private void downloader_DownloadError(string obj) {
@@ -145,19 +145,19 @@ namespace LaunchPortal.AutoUpdate {
                         var product = InstallationManager.Instance.AutoUpdateProducts[i];
                         var installation = InstallationManager.Instance.GetInstallation(product);
                         if (installation.Installed) {
-                            UpdaterManager um = new UpdaterManager(installation);
-                            um.OverrideSettings(
+                            UpdaterManager manager = new UpdaterManager(installation);
+                            manager.OverrideSettings(
                                 updateSettings.BetaBehaviour,
                                 updateSettings.BetaSelection,
                                 updateSettings.LocalCacheMaxAgeHours,
                                 updateSettings.DevLocationHash);
-                            Updater u = um.CheckForUpdates(force);
-                            if (u != null) {
-                                if (u.CurrentVersion == null || u.AvailableVersion > u.CurrentVersion || u.AvailableFullVersion > u.CurrentVersion) {
+                            Updater updater = manager.CheckForUpdates(force);
+                            if (updater != null) {
+                                if (updater.CurrentVersion == null || updater.AvailableVersion > updater.CurrentVersion || updater.AvailableFullVersion > updater.CurrentVersion) {
                                     lock (this.UpdateManagers) {
                                         lock (this.Updaters) {
-                                            this.UpdateManagers[product.ToString()] = um;
-                                            this.Updaters[product.ToString()] = u;
+                                            this.UpdateManagers[product.ToString()] = manager;
+                                            this.Updaters[product.ToString()] = updater;
                                         }
                                     }
                                 }
