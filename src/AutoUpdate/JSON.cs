@@ -133,7 +133,7 @@ namespace LaunchPortal.AutoUpdate
             bool quote = insideString;
             bool escape = false;
             string hex = null;
-            int kount = 0;
+            int consumed = 0;
 
             foreach (var c in s)
             {
@@ -196,7 +196,7 @@ namespace LaunchPortal.AutoUpdate
                         temp += c;
                     }
                 }
-                kount++;
+                consumed++;
             }
 
             if (!quote)
@@ -206,7 +206,7 @@ namespace LaunchPortal.AutoUpdate
 
             SetValue(temp);
 
-            return s.Substring(kount);
+            return s.Substring(consumed);
         }
     }
 }
