@@ -138,16 +138,16 @@ namespace LaunchPortal.AutoUpdate
                         {
                             foreach (string filename in Directory.GetFiles(path, "*.*"))
                             {
-                                Match j = regEx.Match(filename);
-                                if (j.Success)
+                                Match match = regEx.Match(filename);
+                                if (match.Success)
                                 {
-                                    string type = j.Groups[1].Value.ToLower();
+                                    string type = match.Groups[1].Value.ToLower();
                                     Version version = ExtractSPUVersion(filename);
 
-                                    Version v;
-                                    installedVersions.TryGetValue(type, out v);
+                                    Version installedVersion;
+                                    installedVersions.TryGetValue(type, out installedVersion);
 
-                                    if (v == null || version > v)
+                                    if (installedVersion == null || version > installedVersion)
                                         installedVersions[type] = version;
                                 }
                             }
@@ -159,8 +159,8 @@ namespace LaunchPortal.AutoUpdate
                     }        
                 }        
                 
-                String url1 = Properties.Resources.URL_MCBAPP_UPDATE_JSON;
-                String url2 = url1; // the release feed unless the behaviour below picks another
+                String baseUrl = Properties.Resources.URL_MCBAPP_UPDATE_JSON;
+                String feedUrl = baseUrl; // the release feed unless the behaviour below picks another
 
                 switch (updateSettings.BetaBehaviour)
                 {                    
@@ -173,13 +173,13 @@ namespace LaunchPortal.AutoUpdate
                         break;
                     case UpdaterManager.BetaBehaviourEnum.FallbackToStable:
                     case UpdaterManager.BetaBehaviourEnum.ForceBeta:
-                        url2 = AutoUpdateURLHelper.GetURL(url1, AutoUpdateURLHelper.AutoUpdateLocationEnum.Beta, updateSettings.BetaSelection);
+                        feedUrl = AutoUpdateURLHelper.GetURL(baseUrl, AutoUpdateURLHelper.AutoUpdateLocationEnum.Beta, updateSettings.BetaSelection);
                         break;
                     case UpdaterManager.BetaBehaviourEnum.ForceBetaOnline:
-                        url2 = AutoUpdateURLHelper.GetURL(url1, AutoUpdateURLHelper.AutoUpdateLocationEnum.BetaOnline, null);
+                        feedUrl = AutoUpdateURLHelper.GetURL(baseUrl, AutoUpdateURLHelper.AutoUpdateLocationEnum.BetaOnline, null);
                         break;
                     case UpdaterManager.BetaBehaviourEnum.ForcePublicRelease:
-                        url2 = AutoUpdateURLHelper.GetURL(url1, AutoUpdateURLHelper.AutoUpdateLocationEnum.Production, null);
+                        feedUrl = AutoUpdateURLHelper.GetURL(baseUrl, AutoUpdateURLHelper.AutoUpdateLocationEnum.Production, null);
                         break;
                 }
 
@@ -187,15 +187,15 @@ namespace LaunchPortal.AutoUpdate
                 {
                     if (checkBeta)
                     {
-                        url2 = i == 0 ? AutoUpdateURLHelper.GetURL(url1, AutoUpdateURLHelper.AutoUpdateLocationEnum.Beta, updateSettings.BetaSelection) : AutoUpdateURLHelper.GetURL(url1, AutoUpdateURLHelper.AutoUpdateLocationEnum.Production, null);
+                        feedUrl = i == 0 ? AutoUpdateURLHelper.GetURL(baseUrl, AutoUpdateURLHelper.AutoUpdateLocationEnum.Beta, updateSettings.BetaSelection) : AutoUpdateURLHelper.GetURL(baseUrl, AutoUpdateURLHelper.AutoUpdateLocationEnum.Production, null);
                     }
 
                     try
                     {
-                        Log.Info("Checking .spu updates on " + url2);
+                        Log.Info("Checking .spu updates on " + feedUrl);
                         using (WebClient wc = new WebClient())
                         {
-                            string data = wc.DownloadString(url2);
+                            string data = wc.DownloadString(feedUrl);
                             JSON parsedJ = JSON.Parse(data);
                             foreach (var c in parsedJ.Children["updates"].Children.Values)
                             {
@@ -235,11 +235,11 @@ namespace LaunchPortal.AutoUpdate
                                     description = releasenotes_data.Value;
                                 }
 
-                                Version v;
-                                installedVersions.TryGetValue(type, out v);
+                                Version installedVersion;
+                                installedVersions.TryGetValue(type, out installedVersion);
 
                                 Version availableVersion = new Version(version);
-                                if (v == null || availableVersion > v)
+                                if (installedVersion == null || availableVersion > installedVersion)
                                 {                   
                                     SimPadLinkboxUpdate onlineVersion = new SimPadLinkboxUpdate();
                                     onlineVersion.Type = type;
@@ -248,7 +248,7 @@ namespace LaunchPortal.AutoUpdate
                                     onlineVersion.DisplayName = String.Format(Properties.Resources.SimPadLinkboxUpdateTitle_Generic, char.ToUpperInvariant(type[0]).ToString() + type.Substring(1));
                                     onlineVersion.URL = url;
 
-                                    onlineVersion.CurrentVersion = v != null ? v.ToString() : null;
+                                    onlineVersion.CurrentVersion = installedVersion != null ? installedVersion.ToString() : null;
 
                                     //Get the size
                                     try
@@ -278,22 +278,22 @@ namespace LaunchPortal.AutoUpdate
                     }
                     catch (Exception ex)
                     {
-                        Log.Error(ex, "Error while looking for SimPad linkbox updates at: " + url2);
+                        Log.Error(ex, "Error while looking for SimPad linkbox updates at: " + feedUrl);
                     }
                 }
 
-                Dictionary<string, SimPadLinkboxUpdate> works = new Dictionary<string, SimPadLinkboxUpdate>();
+                Dictionary<string, SimPadLinkboxUpdate> newestByType = new Dictionary<string, SimPadLinkboxUpdate>();
                 foreach (SimPadLinkboxUpdate o in availableOnlineUpdates)
                 {
-                    SimPadLinkboxUpdate exit;
-                    works.TryGetValue(o.Type, out exit);
-                    if (exit == null || new Version(o.Version) > new Version(exit.Version))
+                    SimPadLinkboxUpdate existing;
+                    newestByType.TryGetValue(o.Type, out existing);
+                    if (existing == null || new Version(o.Version) > new Version(existing.Version))
                     {
-                        works[o.Type] = o;
+                        newestByType[o.Type] = o;
                     }
                 }
 
-                Updates = works.Values.ToList();
+                Updates = newestByType.Values.ToList();
             }
             catch (Exception ex)
             {
@@ -309,11 +309,11 @@ namespace LaunchPortal.AutoUpdate
             {
                 String programPath7z = Path.Combine(InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SFNW).InstallPath, "7z.exe");
 
-                String scriptPath = Path.Combine(tempFolder, "vs2_sysversion");
+                String versionFilePath = Path.Combine(tempFolder, "vs2_sysversion");
 
-                if (File.Exists(scriptPath))
+                if (File.Exists(versionFilePath))
                 {
-                    File.Delete(scriptPath);
+                    File.Delete(versionFilePath);
                 }
 
                 using var p = new Process();
@@ -325,9 +325,9 @@ namespace LaunchPortal.AutoUpdate
                 p.Start();
                 p.WaitForExit();
 
-                if (File.Exists(scriptPath))
+                if (File.Exists(versionFilePath))
                 {
-                    String versionString = File.ReadAllText(scriptPath);
+                    String versionString = File.ReadAllText(versionFilePath);
 
                     if (versionString.Contains("-") || versionString.Contains("="))//the version follows the last '-' or '=' (see below)
                     {
@@ -349,10 +349,10 @@ namespace LaunchPortal.AutoUpdate
                 {
                     //x86-4.45.2.0
                     Regex regExVersion = new Regex(@"[_-]([0-9]*\.[0-9]*\.[0-9]*\.[0-9]*)\.",RegexOptions.None,TimeSpan.FromSeconds(1));
-                    Match j = regExVersion.Match(filename);
-                    if (j.Success)
+                    Match match = regExVersion.Match(filename);
+                    if (match.Success)
                     {
-                        return new Version(j.Groups[1].Value);
+                        return new Version(match.Groups[1].Value);
                     }
                 }
             }
