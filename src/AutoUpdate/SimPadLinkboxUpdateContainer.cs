@@ -367,11 +367,9 @@ namespace LaunchPortal.AutoUpdate
         //used to store local cache of known online versions 
         private static String GetLastCheckStorageFile()
         {
-            string f = "SimPadLinkBox";
-
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Zalrevel Medical", "Updater");
             System.IO.Directory.CreateDirectory(path);
-            var fileName = f;
+            var fileName = "SimPadLinkBox";
 
             fileName = fileName.Replace("updates-cdn.example", "").Replace("/", "_").Replace("http:", "").Replace("Updates/", "");
 

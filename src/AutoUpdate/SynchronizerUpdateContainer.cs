@@ -39,12 +39,9 @@ namespace LaunchPortal.AutoUpdate
                 if (File.Exists(portalExe))
                 {
 
-                    ProcessStartInfo info = new ProcessStartInfo(portalExe);
-                    info.Arguments = String.Format("product={0} command=isuptodate", device);
-
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.FileName = portalExe;
-                    startInfo.Arguments = info.Arguments;
+                    startInfo.Arguments = String.Format("product={0} command=isuptodate", device);
 
                     using Process myProcess = Process.Start(startInfo);
                     // Blocks the caller with no timeout until the store tool exits.
@@ -160,12 +157,9 @@ namespace LaunchPortal.AutoUpdate
             string portalExe = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "SimStore", "SimStore.exe");
             if (File.Exists(portalExe))
             {
-                ProcessStartInfo info = new ProcessStartInfo(portalExe);
-                info.Arguments = String.Format("product={0} command=sync", Device);
-
                 ProcessStartInfo startInfo = new ProcessStartInfo();
                 startInfo.FileName = portalExe;
-                startInfo.Arguments = info.Arguments;
+                startInfo.Arguments = String.Format("product={0} command=sync", Device);
                 
                 using Process myProcess2 = Process.Start(startInfo);
                 // Blocks until the sync finishes; does nothing when SimStore.exe is missing.

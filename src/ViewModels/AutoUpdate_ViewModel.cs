@@ -664,9 +664,7 @@ namespace LaunchPortal.ViewModels
         private void downloader_DownloadComplete(object sender, AsyncCompletedEventArgs e)
         {
             DownloadInfo info = e.UserState as DownloadInfo;
-            long downloadMs
-
-= -1;
+            long downloadMs = -1;
             Dictionary<string, double> metaData = new Dictionary<string, double>();
             if (info != null)
             {
