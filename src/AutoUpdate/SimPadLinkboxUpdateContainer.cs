@@ -126,7 +126,7 @@ namespace LaunchPortal.AutoUpdate
 
                 Dictionary<string, Version> installedVersions = new Dictionary<string, Version>();
 
-                installedVersions["plus"] = FindInstalledVersion("simpad-plus-upgrade-version.txt");
+                installedVersions[SimPadLinkboxUpdate.TYPE_PLUS] = FindInstalledVersion("simpad-plus-upgrade-version.txt");
 
                 {
                     //Find all versions already downloaded in the CommonApplicationData folder:

@@ -29,7 +29,7 @@ namespace LaunchPortal.ViewModels
 
                 var model = new AutoUpdate_ViewModel(update.DisplayName, update.Description)
                 {
-                    IconName = "Icon_SimPad.png",
+                    IconName = SimPadLinkboxUpdate.ICON_NAME,
                     Size = AutoUpdateManager.Get().GetSizeString(update.Size),
                     Info = update.Description
                 };

@@ -507,7 +507,7 @@ namespace LaunchPortal.ViewModels
             {
                 var model = new AutoUpdateGroup_ViewModel(Properties.Resources.SimPadLinkboxUpdateGroupTitle, first.Description, updates)
                 {
-                    IconName = "Icon_SimPad.png",
+                    IconName = SimPadLinkboxUpdate.ICON_NAME,
                     Size = AutoUpdateManager.Get().GetSizeString(updates.Sum(item => item.Size)),
                     Info = first.Description,
                     CurrentVersion = first.CurrentVersion == "0.0" ? null : first.CurrentVersion,
@@ -543,7 +543,7 @@ namespace LaunchPortal.ViewModels
                     {
                         var model = new AutoUpdate_ViewModel(update.DisplayName, update.Description)
                         {
-                            IconName = "Icon_SimPad.png",
+                            IconName = SimPadLinkboxUpdate.ICON_NAME,
                             Size = AutoUpdateManager.Get().GetSizeString(update.Size),
                             Info = update.Description,
                             CurrentVersion = update.CurrentVersion == "0.0" ? null : update.CurrentVersion,
