@@ -688,34 +688,34 @@ namespace LaunchPortal.ViewModels
             }
         }
 
-        protected void downloader_ProgressChanged(long arg1, long arg2)
+        protected void downloader_ProgressChanged(long position, long size)
         {
-            if (arg2 == 0)
+            if (size == 0)
             {
                 return;
             }
 
-            DownloadPosition = arg1;
-            DownloadSize = arg2;
-            long pg = 100 * arg1 / arg2;
-            if (pg > 100)
+            DownloadPosition = position;
+            DownloadSize = size;
+            long percent = 100 * position / size;
+            if (percent > 100)
             {
-                pg = 100;
+                percent = 100;
             }
-            if (pg < 0)
+            if (percent < 0)
             {
-                pg = 0;
+                percent = 0;
             }
 
-            Progress = (int)pg;
+            Progress = (int)percent;
 
-            ProgressText = string.Format("{0} / {1} ({2} %)", AutoUpdateManager.Get().GetSizeString(arg1), AutoUpdateManager.Get().GetSizeString(arg2), pg);
+            ProgressText = string.Format("{0} / {1} ({2} %)", AutoUpdateManager.Get().GetSizeString(position), AutoUpdateManager.Get().GetSizeString(size), percent);
             OnPropertyChanged("Progress");
             OnPropertyChanged("ProgressText");
 
             if (ProgressChangedEvent != null)
             {
-                ProgressChangedEvent(this, arg1, arg2);
+                ProgressChangedEvent(this, position, size);
             }
         }
 
