@@ -820,7 +820,7 @@ namespace LaunchPortal.ViewModels
 
                 if (patchInfo != null && !string.IsNullOrEmpty(patchInfo.PostInstallText))
                 {
-                    MessageBoxResult result = MessageBox.Show(patchInfo.PostInstallText, Resources.PostInstall_Title, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(patchInfo.PostInstallText, Resources.PostInstall_Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 }
 
                 if (ret == 3010)
