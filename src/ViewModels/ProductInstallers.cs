@@ -211,30 +211,30 @@ namespace LaunchPortal.ViewModels
                                                 products = xmlSerializer.Deserialize(reader) as ProductInstallerDefinitionCollection;
                                             if (products.Definitions != null)
                                             {
-                                                foreach (var v in products.Definitions)
+                                                foreach (var localDefinition in products.Definitions)
                                                 {
-                                                    if (v.InstallationProcedure != null && v.InstallationProcedure.FolderPath == null)
-                                                        v.InstallationProcedure.FolderPath = dir;
+                                                    if (localDefinition.InstallationProcedure != null && localDefinition.InstallationProcedure.FolderPath == null)
+                                                        localDefinition.InstallationProcedure.FolderPath = dir;
 
                                                     bool alreadyFound = false;
-                                                    foreach (var dv in Definitions)
+                                                    foreach (var definition in Definitions)
                                                     {
-                                                        if (dv.DownloadURL != null && dv.DownloadURL.Equals(v.DownloadURL) ||
-                                                            (dv.PatchName.Equals(v.PatchName)))
+                                                        if (definition.DownloadURL != null && definition.DownloadURL.Equals(localDefinition.DownloadURL) ||
+                                                            (definition.PatchName.Equals(localDefinition.PatchName)))
                                                         {
                                                             // version exists online, add local version also
                                                             alreadyFound = true;
-                                                            dv.Merge(dir, v);
+                                                            definition.Merge(dir, localDefinition);
                                                             break;
                                                         }
                                                     }
 
                                                     if (!alreadyFound)
                                                     {
-                                                        if (v.InstallationProcedure != null)
-                                                            v.InstallationProcedure.FolderPath = dir;
+                                                        if (localDefinition.InstallationProcedure != null)
+                                                            localDefinition.InstallationProcedure.FolderPath = dir;
 
-                                                        Definitions.Insert(0, v);
+                                                        Definitions.Insert(0, localDefinition);
                                                     }
                                                 }
                                             }
@@ -454,24 +454,24 @@ namespace LaunchPortal.ViewModels
                 {
                     httpWR.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 }
-                using WebResponse x = WR.GetResponse();
+                using WebResponse response = WR.GetResponse();
 
                 if (URL.ToLower().StartsWith("http"))
                 {
-                    x.GetResponseStream().ReadTimeout = 1000;
+                    response.GetResponseStream().ReadTimeout = 1000;
                 }
                 int numBytesRead = 1;
-                byte[] tmp = new byte[500000];
+                byte[] buffer = new byte[500000];
                 string total = "";
 
                 while (numBytesRead > 0)
                 {
-                    numBytesRead = x.GetResponseStream().Read(tmp, 0, 500000);
+                    numBytesRead = response.GetResponseStream().Read(buffer, 0, 500000);
 
-                    total += Encoding.UTF8.GetString(tmp, 0, numBytesRead);
+                    total += Encoding.UTF8.GetString(buffer, 0, numBytesRead);
                 }
 
-                x.Close();
+                response.Close();
 
                 return total;
             }
