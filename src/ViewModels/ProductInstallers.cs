@@ -278,10 +278,8 @@ namespace LaunchPortal.ViewModels
                 var webVersions = new Dictionary<string, string>();
 
                 // get web versions
-                foreach (var v in Products)
+                foreach (var product in Products)
                 {
-                    var product = v;
-
                     ThreadPool.QueueUserWorkItem(x => {
                         var urlContents = DownloadString(product.Definition.VersionURL);
 
@@ -959,7 +957,7 @@ namespace LaunchPortal.ViewModels
                 if (File.Exists(path))
                 {
                     return BitmapConversion.GetImage(path);
-                };
+                }
 
                 path = Path.Combine(Constants.TmpPath, IconName);
                 if (File.Exists(path))
