@@ -273,10 +273,10 @@ namespace LaunchPortal.ViewModels
                                             // resume an interrupted install. It is deleted only
                                             // after success, so a failed or partial run can still
                                             // be resumed on the next start.
-                                            string storedLastInstalledProduct = Updater.InstallationProcedureRunner.GetStoredProcedureFile();
-                                            if (File.Exists(storedLastInstalledProduct))
+                                            string storedProcedureFile = Updater.InstallationProcedureRunner.GetStoredProcedureFile();
+                                            if (File.Exists(storedProcedureFile))
                                             {
-                                                File.Delete(storedLastInstalledProduct);
+                                                File.Delete(storedProcedureFile);
                                             }
 
                                             // Clears leftover installer files from the shared
@@ -288,11 +288,11 @@ namespace LaunchPortal.ViewModels
                                             string destinationFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Zalrevel Medical", "Installers");
                                             if(Directory.Exists(destinationFolder))
                                             {
-                                                System.IO.DirectoryInfo taskFolder = new System.IO.DirectoryInfo(destinationFolder);
+                                                System.IO.DirectoryInfo installersFolder = new System.IO.DirectoryInfo(destinationFolder);
                                                 try
                                                 {
                                                     // first try to delete all files
-                                                    foreach (System.IO.FileInfo file in taskFolder.GetFiles())
+                                                    foreach (System.IO.FileInfo file in installersFolder.GetFiles())
                                                     {
                                                         try
                                                         {
@@ -312,7 +312,7 @@ namespace LaunchPortal.ViewModels
                                                 try
                                                 {
                                                     // then try to delete all sub directories
-                                                    foreach (System.IO.DirectoryInfo subDirectory in taskFolder.GetDirectories())
+                                                    foreach (System.IO.DirectoryInfo subDirectory in installersFolder.GetDirectories())
                                                     {
                                                         try
                                                         {
