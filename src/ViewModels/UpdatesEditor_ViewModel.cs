@@ -316,12 +316,12 @@ namespace LaunchPortal.ViewModels
             // Maps each existing model by Title across all four lists. When two lists hold the
             // same title, the later list wins, in the order available, ignored, downloading,
             // downloaded.
-            Dictionary<string, AutoUpdate_ViewModel> installedUpdates = new Dictionary<string, AutoUpdate_ViewModel>();
+            Dictionary<string, AutoUpdate_ViewModel> existingModels = new Dictionary<string, AutoUpdate_ViewModel>();
             if (AvailableUpdates != null)
             {
                 foreach (var model in AvailableUpdates)
                 {
-                    installedUpdates[model.Title] = model;
+                    existingModels[model.Title] = model;
                 }
             }
 
@@ -329,7 +329,7 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (var model in IgnoredUpdates)
                 {
-                    installedUpdates[model.Title] = model;
+                    existingModels[model.Title] = model;
                 }
             }
 
@@ -337,7 +337,7 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (var model in DownloadingUpdates)
                 {
-                    installedUpdates[model.Title] = model;
+                    existingModels[model.Title] = model;
                 }
             }
 
@@ -345,7 +345,7 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (var model in DownloadedUpdates)
                 {
-                    installedUpdates[model.Title] = model;
+                    existingModels[model.Title] = model;
                 }
             }
 
@@ -374,20 +374,20 @@ namespace LaunchPortal.ViewModels
                     var model = CreateUpdateModel(null, installationEnum,
                         info, manager, updater, downloader, "Icon_" + installationEnum + ".png");
 
-                    if (installedUpdates.ContainsKey(model.Title))
+                    if (existingModels.ContainsKey(model.Title))
                     {
                         // The old model is reused only when info and both versions are unchanged,
                         // and it can still download or install, or is downloading. Otherwise the
                         // freshly built model replaces it.
-                        if (installedUpdates[model.Title].Info == model.Info &&
-                            installedUpdates[model.Title].AvailableVersion == model.AvailableVersion &&
-                            installedUpdates[model.Title].CurrentVersion == model.CurrentVersion)
+                        if (existingModels[model.Title].Info == model.Info &&
+                            existingModels[model.Title].AvailableVersion == model.AvailableVersion &&
+                            existingModels[model.Title].CurrentVersion == model.CurrentVersion)
                         {
-                            if (installedUpdates[model.Title].AllowDownload == true ||
-                                installedUpdates[model.Title].AllowInstall == true ||
-                                installedUpdates[model.Title].ShowProgress == true)
+                            if (existingModels[model.Title].AllowDownload == true ||
+                                existingModels[model.Title].AllowInstall == true ||
+                                existingModels[model.Title].ShowProgress == true)
                             {
-                                model = installedUpdates[model.Title];
+                                model = existingModels[model.Title];
                             }
                         }
                     }
@@ -414,9 +414,9 @@ namespace LaunchPortal.ViewModels
 
                         // Patches reuse an earlier model by title alone, without comparing
                         // versions.
-                        if (installedUpdates.ContainsKey(model.Title))
+                        if (existingModels.ContainsKey(model.Title))
                         {
-                            model = installedUpdates[model.Title];
+                            model = existingModels[model.Title];
                         }
 
                         AddUpdateModel(model);
@@ -438,11 +438,11 @@ namespace LaunchPortal.ViewModels
                 {
                     // A device model is reused when its title, info and both versions match.
                     // Unlike products, it does not also need to allow download or install.
-                    if (installedUpdates.ContainsKey(model.Title) && installedUpdates[model.Title].Info == model.Info &&
-                        installedUpdates[model.Title].AvailableVersion == model.AvailableVersion &&
-                        installedUpdates[model.Title].CurrentVersion == model.CurrentVersion)
+                    if (existingModels.ContainsKey(model.Title) && existingModels[model.Title].Info == model.Info &&
+                        existingModels[model.Title].AvailableVersion == model.AvailableVersion &&
+                        existingModels[model.Title].CurrentVersion == model.CurrentVersion)
                     {
-                        AddUpdateModel(installedUpdates[model.Title]);
+                        AddUpdateModel(existingModels[model.Title]);
                     }
                     else
                     {
