@@ -929,8 +929,8 @@ namespace LaunchPortal.ViewModels
                 {
                     // Only the text "true", in any letter case, forbids updates. A missing key
                     // makes key null, and the catch logs it, leaving updates allowed.
-                    var childUpdated = key.GetValue("DisableUpdates", "").ToString();
-                    if (childUpdated != null && childUpdated.ToLower() == "true")
+                    var disableUpdates = key.GetValue("DisableUpdates", "").ToString();
+                    if (disableUpdates != null && disableUpdates.ToLower() == "true")
                     {
                         forbidden = true;
                     }
