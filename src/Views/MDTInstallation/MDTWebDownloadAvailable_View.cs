@@ -20,10 +20,10 @@ namespace LaunchPortal.Views.MDTInstallation
         {
             LocalClickEventHandler(sender, e);
 
-            var mdtInstallationData = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
-            if (mdtInstallationData != null)
+            var updatesEditor = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
+            if (updatesEditor != null)
             {
-                mdtInstallationData.ProductsInstallationData.MDTInstallLocalVersion = true;
+                updatesEditor.ProductsInstallationData.MDTInstallLocalVersion = true;
             }
         }
 
@@ -31,10 +31,10 @@ namespace LaunchPortal.Views.MDTInstallation
         {
             LocalClickEventHandler(sender, e);
 
-            var mdtInstallationData = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
-            if (mdtInstallationData != null)
+            var updatesEditor = ((sender as FrameworkElement).DataContext as UpdatesEditor_ViewModel);
+            if (updatesEditor != null)
             {
-                mdtInstallationData.ProductsInstallationData.MDTDownloadWebVersion = true;
+                updatesEditor.ProductsInstallationData.MDTDownloadWebVersion = true;
             }
         }
 
