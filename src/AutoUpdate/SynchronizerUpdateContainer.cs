@@ -161,9 +161,9 @@ namespace LaunchPortal.AutoUpdate
                 startInfo.FileName = portalExe;
                 startInfo.Arguments = String.Format("product={0} command=sync", Device);
                 
-                using Process myProcess2 = Process.Start(startInfo);
+                using Process myProcess = Process.Start(startInfo);
                 // Blocks until the sync finishes; does nothing when SimStore.exe is missing.
-                myProcess2.WaitForExit();
+                myProcess.WaitForExit();
             }
         }
     }
