@@ -21,7 +21,7 @@ namespace LaunchPortal.Views
             {
                 // The window's centre point picks the monitor, so a window spanning two screens is
                 // limited by the one holding most of its middle.
-                var screen = ScreenFromPoint1(this.PointToScreen(new System.Windows.Point(this.Width / 2, this.Height / 2)));
+                var screen = ScreenFromPoint(this.PointToScreen(new System.Windows.Point(this.Width / 2, this.Height / 2)));
                 if (screen != null)
                 {
                     this.MaxWidth = screen.WorkingArea.Width;
@@ -57,7 +57,7 @@ namespace LaunchPortal.Views
         }
 
 
-        private static Screen ScreenFromPoint1(System.Windows.Point p)
+        private static Screen ScreenFromPoint(System.Windows.Point p)
         {
             var point = new System.Drawing.Point((int)p.X, (int)p.Y);
             // Returns null when the point lies on no monitor; the caller then leaves size and
