@@ -43,14 +43,14 @@ namespace LaunchPortal.Views
             if (radioButton == null) { return; }
 
             var currentClickRadio = (radioButton.DataContext as Node_ViewModel)?.NodeData?.DisplayName;
-            var unalterRadio = (currentClickRadio == lastClickedRadio) && lastClickedWasChecked;
+            var uncheckRadio = (currentClickRadio == lastClickedRadio) && lastClickedWasChecked;
             lastClickedRadio = currentClickRadio;
 
             // The base handler runs first. Unchecking afterwards overrides the check that the
             // click applied.
             LocalClickEventHandler(sender, e);
 
-            if (unalterRadio)
+            if (uncheckRadio)
             {
                 radioButton.IsChecked = false;
             }
@@ -65,11 +65,11 @@ namespace LaunchPortal.Views
 
             // Seeds the tracking from the PM node already set to launch at startup, so the first
             // click on it unchecks it.
-            var lastIndex = viewModel.Nodes.FirstOrDefault(node => node.IsPMType && node.NodeData.LaunchOnStartup == NodeData.LaunchOnStartupEnum.LaunchAtStartup);
+            var launchingMonitor = viewModel.Nodes.FirstOrDefault(node => node.IsPMType && node.NodeData.LaunchOnStartup == NodeData.LaunchOnStartupEnum.LaunchAtStartup);
 
-            if (lastIndex != null)
+            if (launchingMonitor != null)
             {
-                lastClickedRadio = lastIndex.NodeData?.DisplayName ?? "";
+                lastClickedRadio = launchingMonitor.NodeData?.DisplayName ?? "";
                 lastClickedWasChecked = true;
             }
         }
