@@ -71,27 +71,27 @@ namespace LaunchPortal.ViewModels
             try
             {
                 XmlSerializer s = new XmlSerializer(typeof(NodeDataStorage));
-                NodeDataStorage node = this._application.CreateSettings(null, false);
+                NodeDataStorage storage = this._application.CreateSettings(null, false);
 
                 // Nodes are collected first and removed afterwards, because removing from
-                // node.Nodes while iterating it would throw. A node can be added to the list more
+                // storage.Nodes while iterating it would throw. A node can be added to the list more
                 // than once; removing it again is harmless.
-                List<NodeData> force = new List<NodeData>();
-                foreach (NodeData nd in node.Nodes)
+                List<NodeData> toRemove = new List<NodeData>();
+                foreach (NodeData nd in storage.Nodes)
                 {
                     if ((nd.ID == "Explore") || (nd.ParentID == "Explore"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if ((nd.ID == "UIA") || (nd.Installers != null && nd.Installers.Count > 0 && nd.Installers[0] == InstallationManager.InstallationEnum.UIA))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if ((nd.ID != "SimViewer") && (nd.ParentID == "Design"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if (nd.ID == "Simulate")
@@ -100,14 +100,14 @@ namespace LaunchPortal.ViewModels
                     }
                 }
 
-                foreach (NodeData nd in force)
+                foreach (NodeData nd in toRemove)
                 {
-                    node.Nodes.Remove(nd);
+                    storage.Nodes.Remove(nd);
                 }
 
-                node.LayoutID = Properties.Resources.LayoutPM_Title;
+                storage.LayoutID = Properties.Resources.LayoutPM_Title;
                 MemoryStream ms = new MemoryStream();
-                s.Serialize(ms, node);
+                s.Serialize(ms, storage);
                 Layouts.Add(new LayoutItem(Properties.Resources.LayoutPM_Title, Encoding.UTF8.GetString(ms.ToArray())));
             }
             catch (Exception ex)
@@ -120,40 +120,40 @@ namespace LaunchPortal.ViewModels
             try
             {
                 XmlSerializer s = new XmlSerializer(typeof(NodeDataStorage));
-                NodeDataStorage node = this._application.CreateSettings(null, false);
+                NodeDataStorage storage = this._application.CreateSettings(null, false);
 
-                List<NodeData> force = new List<NodeData>();
-                foreach (NodeData nd in node.Nodes)
+                List<NodeData> toRemove = new List<NodeData>();
+                foreach (NodeData nd in storage.Nodes)
                 {
                     if ((nd.ID == "Explore") || (nd.ParentID == "Explore"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if ((nd.ID != "UIA") && (nd.ParentID == "Simulate"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if ((nd.ID != "SimViewer") && (nd.ParentID == "Design"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
 
                     if ((nd.ParentID == "Setup"))
                     {
-                        force.Add(nd);
+                        toRemove.Add(nd);
                     }
                 }
 
-                foreach (NodeData nd in force)
+                foreach (NodeData nd in toRemove)
                 {
-                    node.Nodes.Remove(nd);
+                    storage.Nodes.Remove(nd);
                 }
 
-                node.LayoutID = Properties.Resources.LayoutSimplified_Title;
+                storage.LayoutID = Properties.Resources.LayoutSimplified_Title;
                 MemoryStream ms = new MemoryStream();
-                s.Serialize(ms, node);
+                s.Serialize(ms, storage);
                 Layouts.Add(new LayoutItem(Properties.Resources.LayoutSimplified_Title, Encoding.UTF8.GetString(ms.ToArray())));
             }
             catch (Exception ex)
@@ -175,46 +175,46 @@ namespace LaunchPortal.ViewModels
                         string tilesFile = Path.Combine(folder, "Tiles.xml");
 
                         XmlSerializer s = new XmlSerializer(typeof(NodeDataStorage));
-                        NodeDataStorage node = this._application.CreateSettings(null, false);
+                        NodeDataStorage storage = this._application.CreateSettings(null, false);
 
-                        List<NodeData> force = new List<NodeData>();
-                        foreach (NodeData nd in node.Nodes)
+                        List<NodeData> toRemove = new List<NodeData>();
+                        foreach (NodeData nd in storage.Nodes)
                         {
                             if ((nd.ID == "Explore") || (nd.ParentID == "Explore"))
                             {
-                                force.Add(nd);
+                                toRemove.Add(nd);
                             }
 
                             if ((nd.ID != "UIA") && (nd.ParentID == "Simulate"))
                             {
-                                force.Add(nd);
+                                toRemove.Add(nd);
                             }
 
                             if ((nd.ID != "SimViewer") && (nd.ParentID == "Design"))
                             {
-                                force.Add(nd);
+                                toRemove.Add(nd);
                             }
 
                             if ((nd.ParentID == "Setup"))
                             {
-                                force.Add(nd);
+                                toRemove.Add(nd);
                             }
                         }
 
-                        foreach (NodeData nd in force)
+                        foreach (NodeData nd in toRemove)
                         {
-                            node.Nodes.Remove(nd);
+                            storage.Nodes.Remove(nd);
                         }
 
                         using (FileStream fs = File.OpenRead(tilesFile))
                         {
-                            NodeDataStorage specificNode = s.Deserialize(fs) as NodeDataStorage;
-                            node.MergeSpecificLayout(specificNode);
+                            NodeDataStorage specificLayout = s.Deserialize(fs) as NodeDataStorage;
+                            storage.MergeSpecificLayout(specificLayout);
                         }
 
-                        node.LayoutID = layoutName;
+                        storage.LayoutID = layoutName;
                         MemoryStream ms = new MemoryStream();
-                        s.Serialize(ms, node);
+                        s.Serialize(ms, storage);
 
                         Layouts.Add(new LayoutItem(layoutName, Encoding.UTF8.GetString(ms.ToArray())));
                     }
