@@ -110,13 +110,13 @@ namespace LaunchPortal.Nodes
             // matched by tile ID.
             if (prevVersion.Major < 2)
             {
-                foreach (NodeData shn in prev.Nodes)
+                foreach (NodeData prevNode in prev.Nodes)
                 {
                     foreach (NodeData n in Nodes)
                     {
-                        if (n.ID.Equals(shn.ID))
+                        if (n.ID.Equals(prevNode.ID))
                         {
-                            n.LaunchOnStartup = shn.LaunchOnStartup;
+                            n.LaunchOnStartup = prevNode.LaunchOnStartup;
                         }
                     }
                 }
@@ -133,12 +133,12 @@ namespace LaunchPortal.Nodes
             try
             {
                 NodeData.RemoveAllLLEAPMenuItems();
-                foreach (NodeData shn in Nodes)
+                foreach (NodeData node in Nodes)
                 {
-                    shn.RemoveLLEAPMenuItem();
-                    if (shn.IsCustom && shn.IsLLEAPMenuItem)
+                    node.RemoveLLEAPMenuItem();
+                    if (node.IsCustom && node.IsLLEAPMenuItem)
                     {
-                        shn.AddLLEAPMenuItem();
+                        node.AddLLEAPMenuItem();
                     }
                 }
             }
