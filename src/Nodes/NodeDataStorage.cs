@@ -72,16 +72,16 @@ namespace LaunchPortal.Nodes
                     _languageMap[n.Language] = n;
                 }
             }
-            NodeDataTranslations n1 = null;
-            if (_languageMap.TryGetValue(language, out n1))
+            NodeDataTranslations translations = null;
+            if (_languageMap.TryGetValue(language, out translations))
             {
-                return n1;
+                return translations;
             }
             // Falls back to "en", then to an empty set, so callers never get null; Translations
             // itself must not be null here.
-            if (_languageMap.TryGetValue("en", out n1))
+            if (_languageMap.TryGetValue("en", out translations))
             {
-                return n1;
+                return translations;
             }
             return new NodeDataTranslations();
         }
@@ -217,7 +217,7 @@ namespace LaunchPortal.Nodes
             bool haveLnl = InstallationManager.Instance.GetInstallation(UnifiedTools.InstallationManager.InstallationEnum.LNL).Installed;
             bool haveLNH = InstallationManager.Instance.GetInstallation(UnifiedTools.InstallationManager.InstallationEnum.LNH).Installed;
 
-            List<NodeDataTranslations> newNodes = new List<NodeDataTranslations>();
+            List<NodeDataTranslations> newLanguages = new List<NodeDataTranslations>();
             if (externalStorage.Translations != null)
             {
                 foreach (NodeDataTranslations newT in externalStorage.Translations)
@@ -238,7 +238,7 @@ namespace LaunchPortal.Nodes
 
                     if (!foundLanguage)
                     {
-                        newNodes.Add(newT);
+                        newLanguages.Add(newT);
                     }
                 }
 
@@ -246,7 +246,7 @@ namespace LaunchPortal.Nodes
                 // are dropped, not added.
                 if (Translations != null)
                 {
-                    foreach (NodeDataTranslations newT in newNodes)
+                    foreach (NodeDataTranslations newT in newLanguages)
                     {
                         Translations.Add(newT);
                     }
@@ -755,10 +755,10 @@ namespace LaunchPortal.Nodes
                     }
                 }
             }
-            string t1 = null;
-            if (_map.TryGetValue(key, out t1))
+            string translation = null;
+            if (_map.TryGetValue(key, out translation))
             {
-                return t1;
+                return translation;
             }
             return null;
         }
@@ -768,7 +768,7 @@ namespace LaunchPortal.Nodes
         /// </summary>
         public void Merge(NodeDataTranslations trans)
         {
-            List<NodeDataTranslation> newNodes = new List<NodeDataTranslation>();
+            List<NodeDataTranslation> newTranslations = new List<NodeDataTranslation>();
             foreach (NodeDataTranslation newT in trans.Translations)
             {
                 bool foundKey = false;
@@ -784,11 +784,11 @@ namespace LaunchPortal.Nodes
 
                 if (!foundKey)
                 {
-                    newNodes.Add(newT);
+                    newTranslations.Add(newT);
                 }
             }
 
-            foreach (NodeDataTranslation newT in newNodes)
+            foreach (NodeDataTranslation newT in newTranslations)
             {
                 Translations.Add(newT);
             }
