@@ -549,9 +549,9 @@ namespace LaunchPortal.Nodes
                 {
                     EnabledProductVersion = new List<SpecificProductVersion>();
                 }
-                foreach (SpecificProductVersion x in SpecificProductVersion)
+                foreach (SpecificProductVersion productVersion in SpecificProductVersion)
                 {
-                    EnabledProductVersion.Add(x);
+                    EnabledProductVersion.Add(productVersion);
                 }
                 SpecificProductVersion = null;
             }
@@ -574,15 +574,15 @@ namespace LaunchPortal.Nodes
                 }
                 if (EnabledProductVersion != null)
                 {
-                    foreach (SpecificProductVersion x in EnabledProductVersion)
+                    foreach (SpecificProductVersion productVersion in EnabledProductVersion)
                     {
-                        if (x.RequiredCommand != null)
+                        if (productVersion.RequiredCommand != null)
                         {
-                            foreach (SpecificCommand x1 in x.RequiredCommand)
+                            foreach (SpecificCommand requiredCommand in productVersion.RequiredCommand)
                             {
-                                if (x1.Command != null && x1.Command.Contains(entry.Key))
+                                if (requiredCommand.Command != null && requiredCommand.Command.Contains(entry.Key))
                                 {
-                                    x1.Command = x1.Command.Replace(entry.Key, entry.Value);
+                                    requiredCommand.Command = requiredCommand.Command.Replace(entry.Key, entry.Value);
                                 }
                             }
                         }
@@ -590,15 +590,15 @@ namespace LaunchPortal.Nodes
                 }
                 if (DeniedProductVersion != null)
                 {
-                    foreach (SpecificProductVersion x in DeniedProductVersion)
+                    foreach (SpecificProductVersion productVersion in DeniedProductVersion)
                     {
-                        if (x.RequiredCommand != null)
+                        if (productVersion.RequiredCommand != null)
                         {
-                            foreach (SpecificCommand x1 in x.RequiredCommand)
+                            foreach (SpecificCommand requiredCommand in productVersion.RequiredCommand)
                             {
-                                if (x1.Command != null && x1.Command.Contains(entry.Key))
+                                if (requiredCommand.Command != null && requiredCommand.Command.Contains(entry.Key))
                                 {
-                                    x1.Command = x1.Command.Replace(entry.Key, entry.Value);
+                                    requiredCommand.Command = requiredCommand.Command.Replace(entry.Key, entry.Value);
                                 }
                             }
                         }
@@ -606,11 +606,11 @@ namespace LaunchPortal.Nodes
                 }
                 if (ExecutableLinks != null)
                 {
-                    foreach (ArgumentOption x in ExecutableLinks)
+                    foreach (ArgumentOption link in ExecutableLinks)
                     {
-                        if (x.Arguments != null && x.Arguments.Contains(entry.Key))
+                        if (link.Arguments != null && link.Arguments.Contains(entry.Key))
                         {
-                            x.Arguments = x.Arguments.Replace(entry.Key, entry.Value);
+                            link.Arguments = link.Arguments.Replace(entry.Key, entry.Value);
                         }
                     }
                 }
