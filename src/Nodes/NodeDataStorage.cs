@@ -471,7 +471,7 @@ namespace LaunchPortal.Nodes
 
         public NodeData(string id, string parentId, string image, string displayname, string info,
                     List<InstallationManager.InstallationEnum> installers, VersionSourceEnum aVersionSource,
-                    string exe, List<ArgumentOption> args, ApplicationNodeTypeEnum ed, string appTypeData,
+                    string exe, List<ArgumentOption> args, ApplicationNodeTypeEnum nodeType, string appTypeData,
                     LaunchOnStartupEnum startupBehaviour = LaunchOnStartupEnum.LaunchAtStartupNotAllowed,
                     bool disableMultipleInstances = false)
         {
@@ -489,7 +489,7 @@ namespace LaunchPortal.Nodes
             Installers = installers;
 
             ExecutablePath = exe;
-            ApplicationNodeType = ed;
+            ApplicationNodeType = nodeType;
             ExecutableArguments = args;
             VersionSource = aVersionSource;
             ApplicationNodeTypeData = appTypeData;
