@@ -109,20 +109,20 @@ namespace LaunchPortal.ViewModels
             // a category) is mapped back to a column count in steps of 160: up to 160 gives 1, over
             // 640 gives 4, over 480 gives 3, anything else 2. For example a width of 500 gives 3. A
             // value of 1 can be set here even though the list offers only 2, 3 and 4.
-            int offset = 160;
-            double width = targetNode == null ? 0 : targetNode.NodeData.Columns * (offset + Nodes.NodeData.BaseMargin) - Nodes.NodeData.BaseMargin;
+            int cellSize = Nodes.NodeData.BaseSize;
+            double width = targetNode == null ? 0 : targetNode.NodeData.Columns * (cellSize + Nodes.NodeData.BaseMargin) - Nodes.NodeData.BaseMargin;
             this.ColumnWidthList.Add(2);
             this.ColumnWidthList.Add(3);
             this.ColumnWidthList.Add(4);
-            if (targetNode != null && width <= offset)
+            if (targetNode != null && width <= cellSize)
             {
                 ColumnWidth = 1;
             }
-            else if (targetNode != null && width > (offset * 4))
+            else if (targetNode != null && width > (cellSize * 4))
             {
                 ColumnWidth = 4;
             }
-            else if (targetNode != null && width > (offset * 3))
+            else if (targetNode != null && width > (cellSize * 3))
             {
                 ColumnWidth = 3;
             }
