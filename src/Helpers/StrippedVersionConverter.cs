@@ -6,14 +6,14 @@ namespace LaunchPortal.Helpers {
     [ValueConversion(typeof(string), typeof(string))]
     class StrippedVersionConverter : IValueConverter {
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-			string stripped = value as string;
-			if (String.IsNullOrEmpty(stripped)) {
-				return stripped;
+			string version = value as string;
+			if (String.IsNullOrEmpty(version)) {
+				return version;
             }
-			if (stripped.Split('.').Length <= 3) {
-				return stripped;
+			if (version.Split('.').Length <= 3) {
+				return version;
             }
-			return stripped.Substring(0, stripped.LastIndexOf("."));
+			return version.Substring(0, version.LastIndexOf("."));
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
