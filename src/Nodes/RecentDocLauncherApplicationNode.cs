@@ -226,8 +226,7 @@ namespace LaunchPortal.Nodes
                         using (stream)
                         using (var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap)
                         {
-                            var bitmapSource = BitmapConversion.ToWpfBitmap(bitmap);
-                            return bitmapSource;
+                            return BitmapConversion.ToWpfBitmap(bitmap);
                         }
                     }
                     return null;
@@ -255,8 +254,7 @@ namespace LaunchPortal.Nodes
                         using (stream)
                         using (var bitmap = System.Drawing.Image.FromStream(stream) as System.Drawing.Bitmap)
                         {
-                            var bitmapSource = BitmapConversion.ToWpfBitmap(bitmap);
-                            return bitmapSource;
+                            return BitmapConversion.ToWpfBitmap(bitmap);
                         }
                     }
                     return null;
