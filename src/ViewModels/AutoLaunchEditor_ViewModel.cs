@@ -80,13 +80,11 @@ namespace LaunchPortal.ViewModels
                 {
                     if (node.EnabledProductVersion != null)
                     {
-                        var productVersions = node.EnabledProductVersion;
-                        foreach (var version in productVersions)
+                        foreach (var version in node.EnabledProductVersion)
                         {
                             if (version.IsValid())
                             {
-                                var product = version.Product;
-                                if (InstallationManager.Instance.GetInstallation(product).Installed
+                                if (InstallationManager.Instance.GetInstallation(version.Product).Installed
                                     && node.LaunchOnStartup != NodeData.LaunchOnStartupEnum.LaunchAtStartupNotAllowed)
                                 {
                                     if (addNodes)
@@ -148,9 +146,7 @@ namespace LaunchPortal.ViewModels
             // handler, so the two must stay paired.
             data.PropertyChanged += SaveModifications;
 
-            Node_ViewModel nodeForEditor = new Node_ViewModel(data);
-
-            Nodes.Add(nodeForEditor);
+            Nodes.Add(new Node_ViewModel(data));
         }
 
 
