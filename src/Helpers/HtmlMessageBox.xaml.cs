@@ -37,8 +37,7 @@ namespace LaunchPortal.Helpers {
 		}
 
 		public static bool? ShowDialog(string title, string subtitle, string text, LleapEventHubHandlerService lleapEventHubHandlerService, bool showPostponeButton = true) {
-			var mb = new HtmlMessageBox(title, subtitle, text, lleapEventHubHandlerService, showPostponeButton);
-			return mb.ShowDialog();
+			return new HtmlMessageBox(title, subtitle, text, lleapEventHubHandlerService, showPostponeButton).ShowDialog();
 		}
 
 		private void OK_Click(object sender, RoutedEventArgs e) {
