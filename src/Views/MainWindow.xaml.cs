@@ -451,7 +451,7 @@ namespace LaunchPortal.Views
     /// This handler is wired to PreviewKeyDown; handled arrow and Return keys never reach the
     /// focused control.
     /// </summary>
-    private void MainWindowControl_PreviewKeyUp(object sender, KeyEventArgs e)
+    private void MainWindowControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
       // Tile screen positions are refreshed on every key press, so they reflect any scrolling or
       // resizing since the last one.
@@ -493,7 +493,7 @@ namespace LaunchPortal.Views
       ((sender as Button).DataContext as ApplicationNode).IsSelected = true;
     }
 
-    private void ConfigurationButton_Click_1(object sender, RoutedEventArgs e)
+    private void ConfigurationButton_Click(object sender, RoutedEventArgs e)
     {
       LocalClickEventHandler(sender, e); // Dispatcher.BeginInvoke created memory leak
       // A left click opens the context menu, which otherwise opens only on right-click.
