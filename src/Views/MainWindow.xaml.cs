@@ -123,8 +123,7 @@ namespace LaunchPortal.Views
         // The target screen is the one under the cursor, not the one the window is on; if no
         // screen contains the cursor, the first screen is used.
         _currentScreenIndex = ConvertMousePointToScreenIndex(System.Windows.Forms.Cursor.Position);
-        System.Windows.Forms.Screen currentScreen = allScreens[_currentScreenIndex];
-        _currentScreen = currentScreen;
+        _currentScreen = allScreens[_currentScreenIndex];
 
         if (WindowState != WindowState.Normal)
         {
@@ -317,8 +316,7 @@ namespace LaunchPortal.Views
         _currentScreenIndex = ConvertMousePointToScreenIndex(System.Windows.Forms.Cursor.Position);
       }
 
-      System.Windows.Forms.Screen currentScreen = allScreens[_currentScreenIndex];
-      _currentScreen = currentScreen;
+      _currentScreen = allScreens[_currentScreenIndex];
 
       if (_screensCount == allScreens.Count)
       {
@@ -326,12 +324,12 @@ namespace LaunchPortal.Views
         // Cannot set unknown member 'System.Windows.Window.Width'.
         // So we want to verify the available screens with the current screens. If the cured
         // screens have changed, then we do the old method.
-        var screenshot = DataContext;
+        var savedDataContext = DataContext;
         // While DataContext is null, both SetFullSize and the SizeChanged handler skip pushing
         // WindowSize to the view model; it is restored right after.
         DataContext = null;
         SetFullSize();
-        DataContext = screenshot;
+        DataContext = savedDataContext;
       }
       else
       {
@@ -435,14 +433,11 @@ namespace LaunchPortal.Views
 
     private void UpdateNodePositions()
     {
-      IList<Control> controlList = GetControls(this);
-      foreach (Control control in controlList)
+      foreach (Control control in GetControls(this))
       {
         if (control.DataContext is ApplicationNode appNode)
         {
-          Point location = control.PointToScreen(new Point(0, 0));
-
-          appNode.Location = location;
+          appNode.Location = control.PointToScreen(new Point(0, 0));
         }
       }
     }
