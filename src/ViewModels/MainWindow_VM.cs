@@ -2241,8 +2241,8 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (ApplicationNode child in node.ChildNodes)
                 {
-                    ApplicationNode a = FindSelected(child);
-                    if (a != null) return a;
+                    ApplicationNode selected = FindSelected(child);
+                    if (selected != null) return selected;
                 }
             }
             return null;
@@ -2271,8 +2271,8 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (ApplicationNode child in node.ChildNodes)
                 {
-                    ApplicationNode a2 = FindHitNode(child, loc);
-                    if (a2 != null) return a2;
+                    ApplicationNode hit = FindHitNode(child, loc);
+                    if (hit != null) return hit;
                 }
             }
             return null;
@@ -2290,8 +2290,8 @@ namespace LaunchPortal.ViewModels
             }
             foreach (ApplicationNode child in node.ChildNodes)
             {
-                ApplicationNode a = FindFirstLeaf(child);
-                if (a != null) return a;
+                ApplicationNode leaf = FindFirstLeaf(child);
+                if (leaf != null) return leaf;
             }
             return null;
         }
@@ -2299,25 +2299,25 @@ namespace LaunchPortal.ViewModels
         /// <summary>
         /// Probes from the selected tile (or the first leaf) in steps of a third of its size, up to
         /// 20 steps, and selects the first other visible leaf hit. Example: a 300-wide tile at X
-        /// 100 moving right probes X 200, 300, 400 and so on. Point is a struct, so l is a copy and
-        /// s.Location is unchanged.
+        /// 100 moving right probes X 200, 300, 400 and so on. Point is a struct, so probe is a copy
+        /// and current.Location is unchanged.
         /// </summary>
         void MoveSelection(int xdir, int ydir)
         {
-            ApplicationNode s = FindSelected(RootNode);
-            if (s == null)
+            ApplicationNode current = FindSelected(RootNode);
+            if (current == null)
             {
-                s = FindFirstLeaf(RootNode);
+                current = FindFirstLeaf(RootNode);
             }
-            Point l = s.Location;
+            Point probe = current.Location;
             for (int i = 0; i < 20; ++i)
             {
-                l.X = (int)(l.X + xdir * s.Width / 3.0);
-                l.Y = (int)(l.Y + ydir * s.Height / 3.0);
-                ApplicationNode s2 = FindHitNode(this.RootNode, l);
-                if (s2 != null && s2 != s)
+                probe.X = (int)(probe.X + xdir * current.Width / 3.0);
+                probe.Y = (int)(probe.Y + ydir * current.Height / 3.0);
+                ApplicationNode hit = FindHitNode(this.RootNode, probe);
+                if (hit != null && hit != current)
                 {
-                    s2.IsSelected = true;
+                    hit.IsSelected = true;
                     break;
                 }
             }
@@ -2332,10 +2332,10 @@ namespace LaunchPortal.ViewModels
         /// </summary>
         public void ClickSelected()
         {
-            ApplicationNode s = FindSelected(RootNode);
-            if (s != null)
+            ApplicationNode selected = FindSelected(RootNode);
+            if (selected != null)
             {
-                s.Click(null);
+                selected.Click(null);
             }
         }
 
