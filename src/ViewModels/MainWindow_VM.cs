@@ -391,11 +391,11 @@ namespace LaunchPortal.ViewModels
             ScenarioCloudManager ss2020 = ScenarioCloudManager.Get();
             ScenarioCloudManager.Get().SigningInProgress += MainWindow_VM_SigingInProgress;
             initializeUserList();
-            InstallationProductInfo simulateInstallationInformation = InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome);
+            InstallationProductInfo simulationHomeInfo = InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome);
 
             // Underscores become spaces. Example: "Public_Beta" shows as "Public Beta". Any
             // non-empty label makes DisplayBetaText true.
-            BetaText = simulateInstallationInformation.GetProductRegistryEntry("BetaLabel");
+            BetaText = simulationHomeInfo.GetProductRegistryEntry("BetaLabel");
             if (BetaText != null)
                 BetaText = BetaText.Replace("_", " ");
 
@@ -648,8 +648,8 @@ namespace LaunchPortal.ViewModels
                 UpdateLoginFromLLEAPTimer.Enabled = true;
                 // Tiles are built on a dedicated thread. The first update check is queued at its
                 // end.
-                Thread BuildRootP = new Thread(new ParameterizedThreadStart(BuildRootNodeWorker));
-                BuildRootP.Start();
+                Thread buildRootThread = new Thread(new ParameterizedThreadStart(BuildRootNodeWorker));
+                buildRootThread.Start();
             });
 
             // The two cache folders are cleared at most once a day and only when SimViewer is
@@ -845,7 +845,7 @@ namespace LaunchPortal.ViewModels
                     {
                         if (!_SyncProcessing)
                         {
-                            var T = new Task(() =>
+                            var syncTask = new Task(() =>
                             {
                                 try
                                 {
@@ -962,7 +962,7 @@ namespace LaunchPortal.ViewModels
                             // buttons and pauses Tick.
                             if (isSigningInProgress)
                                 _SyncProcessing = true;
-                            T.Start();
+                            syncTask.Start();
                             started = true;
                         }
                     }
@@ -1169,8 +1169,8 @@ namespace LaunchPortal.ViewModels
 
             // The four argument lists are rebuilt on every load. Index 0 is always the default
             // mode for that monitor kind, and the .monlt files found on disk follow it.
-            List<NodeData.ArgumentOption> defs = new List<NodeData.ArgumentOption>();
-            defs.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:PM"));
+            List<NodeData.ArgumentOption> normallayouts = new List<NodeData.ArgumentOption>();
+            normallayouts.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:PM"));
 
             List<NodeData.ArgumentOption> defiblayouts = new List<NodeData.ArgumentOption>();
             defiblayouts.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:ManualDefib"));
@@ -1211,7 +1211,7 @@ namespace LaunchPortal.ViewModels
                         }
                         else
                         {
-                            defs.Add(new NodeData.ArgumentOption(Path.GetFileNameWithoutExtension(s), " LayoutFile[\"" + s + "\"] "));
+                            normallayouts.Add(new NodeData.ArgumentOption(Path.GetFileNameWithoutExtension(s), " LayoutFile[\"" + s + "\"] "));
                         }
                     }
                     catch (Exception ex)
@@ -1231,7 +1231,7 @@ namespace LaunchPortal.ViewModels
 
                 if (node.ID == "PM_NORMAL")
                 {
-                    node.ExecutableArguments = defs;
+                    node.ExecutableArguments = normallayouts;
                 }
                 if (node.ID == "PM_DEFIB")
                 {
