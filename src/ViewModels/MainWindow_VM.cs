@@ -56,10 +56,10 @@ namespace LaunchPortal.ViewModels
         private string _simStore2020Subscription;
         private int _simStore2020SyncPercent;
         private bool isSigningInProgress = false;
-        private static bool _SyncProcessing;
         /// <summary>
         /// Static, so the flag is shared by every instance of this view model.
         /// </summary>
+        private static bool _SyncProcessing;
         private string _PreLoginUserName;
         private string _PreLoginName;
         private ObservableCollection<UserListMenuItemModel> _userListMenuItems = new ObservableCollection<UserListMenuItemModel>();
