@@ -13,9 +13,9 @@ namespace LaunchPortal.ViewModels
 
 		public AboutViewModel()
 		{
-			List<InstallationEnum> list = Enum.GetValues(typeof(InstallationEnum)).Cast<InstallationEnum>().ToList();
-			List<InstallationProductInfo> list2 = new List<InstallationProductInfo>();
-			foreach (InstallationEnum item in list)
+			List<InstallationEnum> allProducts = Enum.GetValues(typeof(InstallationEnum)).Cast<InstallationEnum>().ToList();
+			List<InstallationProductInfo> installed = new List<InstallationProductInfo>();
+			foreach (InstallationEnum item in allProducts)
 			{
 				InstallationProductInfo installation = InstallationManager.Instance.GetInstallation(item);
 				// Skips products that are missing or not installed; a null result is treated as
@@ -26,22 +26,22 @@ namespace LaunchPortal.ViewModels
 				}
 				if (!string.IsNullOrEmpty(installation?.Version))
 				{
-					list2.Add(installation);
+					installed.Add(installation);
 				}
 			}
 			// Products with more sub-installers sort first; each extra sub-installer outweighs a
 			// name difference only while CompareTo stays within ±100000, e.g. counts 3 vs 1 give
 			// -200000 plus at most ±1.
-			list2.Sort((InstallationProductInfo a, InstallationProductInfo b) => (a.SubInstallers.Count - b.SubInstallers.Count) * -100000 + a.ProductName.CompareTo(b.ProductName));
-			foreach (InstallationProductInfo item2 in list2)
+			installed.Sort((InstallationProductInfo a, InstallationProductInfo b) => (a.SubInstallers.Count - b.SubInstallers.Count) * -100000 + a.ProductName.CompareTo(b.ProductName));
+			foreach (InstallationProductInfo product in installed)
 			{
-				string text = item2.Version;
-				if (!string.IsNullOrEmpty(item2.DistributionVersion))
+				string version = product.Version;
+				if (!string.IsNullOrEmpty(product.DistributionVersion))
 				{
 					// Distribution version is appended in parentheses, e.g. "2.1 (5.0)".
-					text = text + " (" + item2.DistributionVersion + ")";
+					version = version + " (" + product.DistributionVersion + ")";
 				}
-				Applications.Add(new KeyValuePair<string, string>(item2.ProductName, text));
+				Applications.Add(new KeyValuePair<string, string>(product.ProductName, version));
 			}
 		}
 	}
