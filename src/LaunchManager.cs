@@ -93,11 +93,11 @@ namespace LaunchPortal
                         {
                             var fileContent = File.ReadAllText(fullAppPath).Trim();
 
-                            var myFile = NextWord(fileContent);
+                            var program = NextWord(fileContent);
 
-                            var args = fileContent.Substring(myFile.Length).Trim();
+                            var args = fileContent.Substring(program.Length).Trim();
 
-                            var psiSpecial = new ProcessStartInfo(myFile, args);
+                            var psiSpecial = new ProcessStartInfo(program, args);
 
                             // The working directory is the folder of the .txt file, not of the
                             // program it names.
@@ -209,33 +209,33 @@ namespace LaunchPortal
         /// </summary>
         private static string NextWord(string row)
         {
-            int i1 = row.IndexOf("\"");
+            int openQuote = row.IndexOf("\"");
 
-            if (i1 < 0)
+            if (openQuote < 0)
             {
                 // No quotes
-                int i2 = row.IndexOf(" ");
+                int space = row.IndexOf(" ");
 
-                if (i2 < 0)
+                if (space < 0)
                 {
                     // no space
                     return row;
                 }
 
                 // has space, take the file part
-                return row.Substring(0, i2); ;
+                return row.Substring(0, space);
 
             }
 
-            int i3 = row.IndexOf("\"", i1 + 1);
+            int closeQuote = row.IndexOf("\"", openQuote + 1);
 
-            if (i3 < 0)
+            if (closeQuote < 0)
             {
                 // With an unmatched quote the whole row is returned.
                 return row;
             }
 
-            return row.Substring(i1, i3 - i1 + 1);
+            return row.Substring(openQuote, closeQuote - openQuote + 1);
         }
 
         public static void LaunchHttp(string url)
