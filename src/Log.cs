@@ -71,7 +71,7 @@ namespace LaunchPortal
             {
                 // SelfLog writes only when a Serilog SelfLog output has been enabled. args prints
                 // as its array type name, not its values.
-                SelfLog.WriteLine(string.Format("Failed to write to log. Original Message: {0}, Args: {1}. Logger Error: {2}", (object)format, (object)args, (object)ex.Message));
+                SelfLog.WriteLine(string.Format("Failed to write to log. Original Message: {0}, Args: {1}. Logger Error: {2}", format, args, ex.Message));
             }
         }
 
