@@ -66,9 +66,9 @@ namespace LaunchPortal.Views
 
                 if(e.Uri.AbsoluteUri.StartsWith("http", StringComparison.OrdinalIgnoreCase) && e.Uri.AbsoluteUri.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 {
-                    var isWin10OrHigher = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber", null) as int?;
+                    var majorVersion = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "CurrentMajorVersionNumber", null) as int?;
 
-                    if (isWin10OrHigher != null && isWin10OrHigher == 10)
+                    if (majorVersion != null && majorVersion == 10)
                     {
                         uri = new Uri("microsoft-edge:" + e.Uri.AbsoluteUri);
                     }
