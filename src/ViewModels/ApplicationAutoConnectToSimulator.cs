@@ -27,11 +27,11 @@ namespace LaunchPortal.ViewModels
                 }
                 else
                 {
-                    bool value = false;
-                    if (bool.TryParse(avoidAutomaticConnection, out value))
+                    bool avoid = false;
+                    if (bool.TryParse(avoidAutomaticConnection, out avoid))
                     {
                         // Stored "True" (avoid connecting) gives Value false.
-                        Value = !value;
+                        Value = !avoid;
                     }
                     else
                     {
