@@ -73,7 +73,7 @@ namespace SapsCommonResources
 
         public DialogResult showMeModal()
         {
-            var result = showThisDialog();
+            var result = getStoredChoice();
             if (result == null)
             {
                 ShowDialog();
@@ -82,7 +82,7 @@ namespace SapsCommonResources
             return result.Value ? DialogResult.OK : DialogResult.Cancel;
         }
 
-        public Boolean? showThisDialog()
+        public Boolean? getStoredChoice()
         {
             Object lastSelectedValue = "notSetYet";
 
