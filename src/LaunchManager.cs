@@ -55,8 +55,6 @@ namespace LaunchPortal
                     {
                         proc.WaitForExit();
 
-                        int processExitCode = proc.ExitCode;
-
                         System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => { System.Windows.Application.Current.MainWindow.IsEnabled = true; }));
                     });
                     
