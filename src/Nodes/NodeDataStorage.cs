@@ -72,16 +72,16 @@ namespace LaunchPortal.Nodes
                     _languageMap[n.Language] = n;
                 }
             }
-            NodeDataTranslations n1 = null;
-            if (_languageMap.TryGetValue(language, out n1))
+            NodeDataTranslations translations = null;
+            if (_languageMap.TryGetValue(language, out translations))
             {
-                return n1;
+                return translations;
             }
             // Falls back to "en", then to an empty set, so callers never get null; Translations
             // itself must not be null here.
-            if (_languageMap.TryGetValue("en", out n1))
+            if (_languageMap.TryGetValue("en", out translations))
             {
-                return n1;
+                return translations;
             }
             return new NodeDataTranslations();
         }
@@ -110,13 +110,13 @@ namespace LaunchPortal.Nodes
             // matched by tile ID.
             if (prevVersion.Major < 2)
             {
-                foreach (NodeData shn in prev.Nodes)
+                foreach (NodeData prevNode in prev.Nodes)
                 {
                     foreach (NodeData n in Nodes)
                     {
-                        if (n.ID.Equals(shn.ID))
+                        if (n.ID.Equals(prevNode.ID))
                         {
-                            n.LaunchOnStartup = shn.LaunchOnStartup;
+                            n.LaunchOnStartup = prevNode.LaunchOnStartup;
                         }
                     }
                 }
@@ -133,12 +133,12 @@ namespace LaunchPortal.Nodes
             try
             {
                 NodeData.RemoveAllLLEAPMenuItems();
-                foreach (NodeData shn in Nodes)
+                foreach (NodeData node in Nodes)
                 {
-                    shn.RemoveLLEAPMenuItem();
-                    if (shn.IsCustom && shn.IsLLEAPMenuItem)
+                    node.RemoveLLEAPMenuItem();
+                    if (node.IsCustom && node.IsLLEAPMenuItem)
                     {
-                        shn.AddLLEAPMenuItem();
+                        node.AddLLEAPMenuItem();
                     }
                 }
             }
@@ -217,7 +217,7 @@ namespace LaunchPortal.Nodes
             bool haveLnl = InstallationManager.Instance.GetInstallation(UnifiedTools.InstallationManager.InstallationEnum.LNL).Installed;
             bool haveLNH = InstallationManager.Instance.GetInstallation(UnifiedTools.InstallationManager.InstallationEnum.LNH).Installed;
 
-            List<NodeDataTranslations> newNodes = new List<NodeDataTranslations>();
+            List<NodeDataTranslations> newLanguages = new List<NodeDataTranslations>();
             if (externalStorage.Translations != null)
             {
                 foreach (NodeDataTranslations newT in externalStorage.Translations)
@@ -238,7 +238,7 @@ namespace LaunchPortal.Nodes
 
                     if (!foundLanguage)
                     {
-                        newNodes.Add(newT);
+                        newLanguages.Add(newT);
                     }
                 }
 
@@ -246,7 +246,7 @@ namespace LaunchPortal.Nodes
                 // are dropped, not added.
                 if (Translations != null)
                 {
-                    foreach (NodeDataTranslations newT in newNodes)
+                    foreach (NodeDataTranslations newT in newLanguages)
                     {
                         Translations.Add(newT);
                     }
@@ -471,7 +471,7 @@ namespace LaunchPortal.Nodes
 
         public NodeData(string id, string parentId, string image, string displayname, string info,
                     List<InstallationManager.InstallationEnum> installers, VersionSourceEnum aVersionSource,
-                    string exe, List<ArgumentOption> args, ApplicationNodeTypeEnum ed, string appTypeData,
+                    string exe, List<ArgumentOption> args, ApplicationNodeTypeEnum nodeType, string appTypeData,
                     LaunchOnStartupEnum startupBehaviour = LaunchOnStartupEnum.LaunchAtStartupNotAllowed,
                     bool disableMultipleInstances = false)
         {
@@ -489,7 +489,7 @@ namespace LaunchPortal.Nodes
             Installers = installers;
 
             ExecutablePath = exe;
-            ApplicationNodeType = ed;
+            ApplicationNodeType = nodeType;
             ExecutableArguments = args;
             VersionSource = aVersionSource;
             ApplicationNodeTypeData = appTypeData;
@@ -549,9 +549,9 @@ namespace LaunchPortal.Nodes
                 {
                     EnabledProductVersion = new List<SpecificProductVersion>();
                 }
-                foreach (SpecificProductVersion x in SpecificProductVersion)
+                foreach (SpecificProductVersion productVersion in SpecificProductVersion)
                 {
-                    EnabledProductVersion.Add(x);
+                    EnabledProductVersion.Add(productVersion);
                 }
                 SpecificProductVersion = null;
             }
@@ -574,15 +574,15 @@ namespace LaunchPortal.Nodes
                 }
                 if (EnabledProductVersion != null)
                 {
-                    foreach (SpecificProductVersion x in EnabledProductVersion)
+                    foreach (SpecificProductVersion productVersion in EnabledProductVersion)
                     {
-                        if (x.RequiredCommand != null)
+                        if (productVersion.RequiredCommand != null)
                         {
-                            foreach (SpecificCommand x1 in x.RequiredCommand)
+                            foreach (SpecificCommand requiredCommand in productVersion.RequiredCommand)
                             {
-                                if (x1.Command != null && x1.Command.Contains(entry.Key))
+                                if (requiredCommand.Command != null && requiredCommand.Command.Contains(entry.Key))
                                 {
-                                    x1.Command = x1.Command.Replace(entry.Key, entry.Value);
+                                    requiredCommand.Command = requiredCommand.Command.Replace(entry.Key, entry.Value);
                                 }
                             }
                         }
@@ -590,15 +590,15 @@ namespace LaunchPortal.Nodes
                 }
                 if (DeniedProductVersion != null)
                 {
-                    foreach (SpecificProductVersion x in DeniedProductVersion)
+                    foreach (SpecificProductVersion productVersion in DeniedProductVersion)
                     {
-                        if (x.RequiredCommand != null)
+                        if (productVersion.RequiredCommand != null)
                         {
-                            foreach (SpecificCommand x1 in x.RequiredCommand)
+                            foreach (SpecificCommand requiredCommand in productVersion.RequiredCommand)
                             {
-                                if (x1.Command != null && x1.Command.Contains(entry.Key))
+                                if (requiredCommand.Command != null && requiredCommand.Command.Contains(entry.Key))
                                 {
-                                    x1.Command = x1.Command.Replace(entry.Key, entry.Value);
+                                    requiredCommand.Command = requiredCommand.Command.Replace(entry.Key, entry.Value);
                                 }
                             }
                         }
@@ -606,11 +606,11 @@ namespace LaunchPortal.Nodes
                 }
                 if (ExecutableLinks != null)
                 {
-                    foreach (ArgumentOption x in ExecutableLinks)
+                    foreach (ArgumentOption link in ExecutableLinks)
                     {
-                        if (x.Arguments != null && x.Arguments.Contains(entry.Key))
+                        if (link.Arguments != null && link.Arguments.Contains(entry.Key))
                         {
-                            x.Arguments = x.Arguments.Replace(entry.Key, entry.Value);
+                            link.Arguments = link.Arguments.Replace(entry.Key, entry.Value);
                         }
                     }
                 }
@@ -755,10 +755,10 @@ namespace LaunchPortal.Nodes
                     }
                 }
             }
-            string t1 = null;
-            if (_map.TryGetValue(key, out t1))
+            string translation = null;
+            if (_map.TryGetValue(key, out translation))
             {
-                return t1;
+                return translation;
             }
             return null;
         }
@@ -768,7 +768,7 @@ namespace LaunchPortal.Nodes
         /// </summary>
         public void Merge(NodeDataTranslations trans)
         {
-            List<NodeDataTranslation> newNodes = new List<NodeDataTranslation>();
+            List<NodeDataTranslation> newTranslations = new List<NodeDataTranslation>();
             foreach (NodeDataTranslation newT in trans.Translations)
             {
                 bool foundKey = false;
@@ -784,11 +784,11 @@ namespace LaunchPortal.Nodes
 
                 if (!foundKey)
                 {
-                    newNodes.Add(newT);
+                    newTranslations.Add(newT);
                 }
             }
 
-            foreach (NodeDataTranslation newT in newNodes)
+            foreach (NodeDataTranslation newT in newTranslations)
             {
                 Translations.Add(newT);
             }

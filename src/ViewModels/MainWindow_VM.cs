@@ -56,10 +56,10 @@ namespace LaunchPortal.ViewModels
         private string _simStore2020Subscription;
         private int _simStore2020SyncPercent;
         private bool isSigningInProgress = false;
-        private static bool _SyncProcessing;
         /// <summary>
         /// Static, so the flag is shared by every instance of this view model.
         /// </summary>
+        private static bool _SyncProcessing;
         private string _PreLoginUserName;
         private string _PreLoginName;
         private ObservableCollection<UserListMenuItemModel> _userListMenuItems = new ObservableCollection<UserListMenuItemModel>();
@@ -391,11 +391,11 @@ namespace LaunchPortal.ViewModels
             ScenarioCloudManager ss2020 = ScenarioCloudManager.Get();
             ScenarioCloudManager.Get().SigningInProgress += MainWindow_VM_SigingInProgress;
             initializeUserList();
-            InstallationProductInfo simulateInstallationInformation = InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome);
+            InstallationProductInfo simulationHomeInfo = InstallationManager.Instance.GetInstallation(InstallationManager.InstallationEnum.SimulationHome);
 
             // Underscores become spaces. Example: "Public_Beta" shows as "Public Beta". Any
             // non-empty label makes DisplayBetaText true.
-            BetaText = simulateInstallationInformation.GetProductRegistryEntry("BetaLabel");
+            BetaText = simulationHomeInfo.GetProductRegistryEntry("BetaLabel");
             if (BetaText != null)
                 BetaText = BetaText.Replace("_", " ");
 
@@ -648,8 +648,8 @@ namespace LaunchPortal.ViewModels
                 UpdateLoginFromLLEAPTimer.Enabled = true;
                 // Tiles are built on a dedicated thread. The first update check is queued at its
                 // end.
-                Thread BuildRootP = new Thread(new ParameterizedThreadStart(BuildRootNodeWorker));
-                BuildRootP.Start();
+                Thread buildRootThread = new Thread(new ParameterizedThreadStart(BuildRootNodeWorker));
+                buildRootThread.Start();
             });
 
             // The two cache folders are cleared at most once a day and only when SimViewer is
@@ -845,7 +845,7 @@ namespace LaunchPortal.ViewModels
                     {
                         if (!_SyncProcessing)
                         {
-                            var T = new Task(() =>
+                            var syncTask = new Task(() =>
                             {
                                 try
                                 {
@@ -962,7 +962,7 @@ namespace LaunchPortal.ViewModels
                             // buttons and pauses Tick.
                             if (isSigningInProgress)
                                 _SyncProcessing = true;
-                            T.Start();
+                            syncTask.Start();
                             started = true;
                         }
                     }
@@ -1169,8 +1169,8 @@ namespace LaunchPortal.ViewModels
 
             // The four argument lists are rebuilt on every load. Index 0 is always the default
             // mode for that monitor kind, and the .monlt files found on disk follow it.
-            List<NodeData.ArgumentOption> defs = new List<NodeData.ArgumentOption>();
-            defs.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:PM"));
+            List<NodeData.ArgumentOption> normallayouts = new List<NodeData.ArgumentOption>();
+            normallayouts.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:PM"));
 
             List<NodeData.ArgumentOption> defiblayouts = new List<NodeData.ArgumentOption>();
             defiblayouts.Add(new NodeData.ArgumentOption(Properties.Resources.DefaultLayout, "PMMode:ManualDefib"));
@@ -1211,7 +1211,7 @@ namespace LaunchPortal.ViewModels
                         }
                         else
                         {
-                            defs.Add(new NodeData.ArgumentOption(Path.GetFileNameWithoutExtension(s), " LayoutFile[\"" + s + "\"] "));
+                            normallayouts.Add(new NodeData.ArgumentOption(Path.GetFileNameWithoutExtension(s), " LayoutFile[\"" + s + "\"] "));
                         }
                     }
                     catch (Exception ex)
@@ -1231,7 +1231,7 @@ namespace LaunchPortal.ViewModels
 
                 if (node.ID == "PM_NORMAL")
                 {
-                    node.ExecutableArguments = defs;
+                    node.ExecutableArguments = normallayouts;
                 }
                 if (node.ID == "PM_DEFIB")
                 {
@@ -2241,8 +2241,8 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (ApplicationNode child in node.ChildNodes)
                 {
-                    ApplicationNode a = FindSelected(child);
-                    if (a != null) return a;
+                    ApplicationNode selected = FindSelected(child);
+                    if (selected != null) return selected;
                 }
             }
             return null;
@@ -2271,8 +2271,8 @@ namespace LaunchPortal.ViewModels
             {
                 foreach (ApplicationNode child in node.ChildNodes)
                 {
-                    ApplicationNode a2 = FindHitNode(child, loc);
-                    if (a2 != null) return a2;
+                    ApplicationNode hit = FindHitNode(child, loc);
+                    if (hit != null) return hit;
                 }
             }
             return null;
@@ -2290,8 +2290,8 @@ namespace LaunchPortal.ViewModels
             }
             foreach (ApplicationNode child in node.ChildNodes)
             {
-                ApplicationNode a = FindFirstLeaf(child);
-                if (a != null) return a;
+                ApplicationNode leaf = FindFirstLeaf(child);
+                if (leaf != null) return leaf;
             }
             return null;
         }
@@ -2299,25 +2299,25 @@ namespace LaunchPortal.ViewModels
         /// <summary>
         /// Probes from the selected tile (or the first leaf) in steps of a third of its size, up to
         /// 20 steps, and selects the first other visible leaf hit. Example: a 300-wide tile at X
-        /// 100 moving right probes X 200, 300, 400 and so on. Point is a struct, so l is a copy and
-        /// s.Location is unchanged.
+        /// 100 moving right probes X 200, 300, 400 and so on. Point is a struct, so probe is a copy
+        /// and current.Location is unchanged.
         /// </summary>
         void MoveSelection(int xdir, int ydir)
         {
-            ApplicationNode s = FindSelected(RootNode);
-            if (s == null)
+            ApplicationNode current = FindSelected(RootNode);
+            if (current == null)
             {
-                s = FindFirstLeaf(RootNode);
+                current = FindFirstLeaf(RootNode);
             }
-            Point l = s.Location;
+            Point probe = current.Location;
             for (int i = 0; i < 20; ++i)
             {
-                l.X = (int)(l.X + xdir * s.Width / 3.0);
-                l.Y = (int)(l.Y + ydir * s.Height / 3.0);
-                ApplicationNode s2 = FindHitNode(this.RootNode, l);
-                if (s2 != null && s2 != s)
+                probe.X = (int)(probe.X + xdir * current.Width / 3.0);
+                probe.Y = (int)(probe.Y + ydir * current.Height / 3.0);
+                ApplicationNode hit = FindHitNode(this.RootNode, probe);
+                if (hit != null && hit != current)
                 {
-                    s2.IsSelected = true;
+                    hit.IsSelected = true;
                     break;
                 }
             }
@@ -2332,10 +2332,10 @@ namespace LaunchPortal.ViewModels
         /// </summary>
         public void ClickSelected()
         {
-            ApplicationNode s = FindSelected(RootNode);
-            if (s != null)
+            ApplicationNode selected = FindSelected(RootNode);
+            if (selected != null)
             {
-                s.Click(null);
+                selected.Click(null);
             }
         }
 

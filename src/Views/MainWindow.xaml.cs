@@ -123,8 +123,7 @@ namespace LaunchPortal.Views
         // The target screen is the one under the cursor, not the one the window is on; if no
         // screen contains the cursor, the first screen is used.
         _currentScreenIndex = ConvertMousePointToScreenIndex(System.Windows.Forms.Cursor.Position);
-        System.Windows.Forms.Screen currentScreen = allScreens[_currentScreenIndex];
-        _currentScreen = currentScreen;
+        _currentScreen = allScreens[_currentScreenIndex];
 
         if (WindowState != WindowState.Normal)
         {
@@ -317,8 +316,7 @@ namespace LaunchPortal.Views
         _currentScreenIndex = ConvertMousePointToScreenIndex(System.Windows.Forms.Cursor.Position);
       }
 
-      System.Windows.Forms.Screen currentScreen = allScreens[_currentScreenIndex];
-      _currentScreen = currentScreen;
+      _currentScreen = allScreens[_currentScreenIndex];
 
       if (_screensCount == allScreens.Count)
       {
@@ -326,12 +324,12 @@ namespace LaunchPortal.Views
         // Cannot set unknown member 'System.Windows.Window.Width'.
         // So we want to verify the available screens with the current screens. If the cured
         // screens have changed, then we do the old method.
-        var screenshot = DataContext;
+        var savedDataContext = DataContext;
         // While DataContext is null, both SetFullSize and the SizeChanged handler skip pushing
         // WindowSize to the view model; it is restored right after.
         DataContext = null;
         SetFullSize();
-        DataContext = screenshot;
+        DataContext = savedDataContext;
       }
       else
       {
@@ -435,14 +433,11 @@ namespace LaunchPortal.Views
 
     private void UpdateNodePositions()
     {
-      IList<Control> controlList = GetControls(this);
-      foreach (Control control in controlList)
+      foreach (Control control in GetControls(this))
       {
         if (control.DataContext is ApplicationNode appNode)
         {
-          Point location = control.PointToScreen(new Point(0, 0));
-
-          appNode.Location = location;
+          appNode.Location = control.PointToScreen(new Point(0, 0));
         }
       }
     }
@@ -451,7 +446,7 @@ namespace LaunchPortal.Views
     /// This handler is wired to PreviewKeyDown; handled arrow and Return keys never reach the
     /// focused control.
     /// </summary>
-    private void MainWindowControl_PreviewKeyUp(object sender, KeyEventArgs e)
+    private void MainWindowControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
       // Tile screen positions are refreshed on every key press, so they reflect any scrolling or
       // resizing since the last one.
@@ -493,7 +488,7 @@ namespace LaunchPortal.Views
       ((sender as Button).DataContext as ApplicationNode).IsSelected = true;
     }
 
-    private void ConfigurationButton_Click_1(object sender, RoutedEventArgs e)
+    private void ConfigurationButton_Click(object sender, RoutedEventArgs e)
     {
       LocalClickEventHandler(sender, e); // Dispatcher.BeginInvoke created memory leak
       // A left click opens the context menu, which otherwise opens only on right-click.
