@@ -73,7 +73,7 @@ namespace SapsCommonResources
 
         public DialogResult showMeModal()
         {
-            var result = getStoredChoice();
+            var result = showThisDialog();
             if (result == null)
             {
                 ShowDialog();
@@ -82,7 +82,7 @@ namespace SapsCommonResources
             return result.Value ? DialogResult.OK : DialogResult.Cancel;
         }
 
-        public Boolean? getStoredChoice()
+        public Boolean? showThisDialog()
         {
             Object lastSelectedValue = "notSetYet";
 
